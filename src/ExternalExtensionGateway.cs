@@ -236,8 +236,8 @@ public sealed class ExternalExtensionGateway : IDisposable
             {
                 // Between two extensions, tones go both ways, but only while the other call is
                 // active. Send failures are ignored.
-                _caller.OnDtmfTone += (tone, _) => _ = ForwardDtmf(_callee, tone);
-                _callee.OnDtmfTone += (tone, _) => _ = ForwardDtmf(_caller, tone);
+                _caller.OnDtmfTone += (tone, _) => ForwardDtmf(_callee, tone);
+                _callee.OnDtmfTone += (tone, _) => ForwardDtmf(_caller, tone);
             }
         }
 

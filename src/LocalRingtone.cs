@@ -33,7 +33,7 @@ namespace HikariDenwaPbx
         // ---- public API ----
 
         // オーナーごとに「今の着信音パン」をセットする(着信開始で書く、終了で null)。
-        // Left は左耳、Right は右耳、Both は両方の耳に。
+        // Left は左耳、Right は右耳、Center は両方の耳に。
         public static void SetRequest(object owner, AudioPan? pan)
         {
             lock (Gate)
@@ -51,8 +51,8 @@ namespace HikariDenwaPbx
             bool hasLeft = false, hasRight = false;
             foreach (var p in Requests.Values)
             {
-                hasLeft |= p == AudioPan.Left || p == AudioPan.Both;
-                hasRight |= p == AudioPan.Both || p == AudioPan.Right;
+                hasLeft |= p == AudioPan.Left || p == AudioPan.Center;
+                hasRight |= p == AudioPan.Center || p == AudioPan.Right;
             }
 
             // One Left owner and one Right owner together give Both.

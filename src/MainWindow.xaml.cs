@@ -402,7 +402,7 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(() =>
         {
             RegistrationStatusText.Text = registered ? "登録成功" : "登録失敗/未登録";
-            SetRegistrationStatusState(registered ? StatusState.Ok : StatusState.Down);
+            SetRegistrationStatusState(registered ? StatusState.Ok : StatusState.Error);
 
             // Fetch only while no provisioning info is held and no fetch is running. A fetch that
             // returns null leaves the info null, so the next successful registration tries again.

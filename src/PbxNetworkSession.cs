@@ -36,9 +36,9 @@ public sealed class PbxNetworkSession
         // begin is never reached.
         return _lifecycle.Start(
             build: () => Build(localAddress),
-            displayReady: () => OnSessionStarted?.Invoke(),
-            begin: () => RegistrationClient!.StartRegistration(_config),
-            buildTeardown: BuildTeardownSteps);
+            notifyStarted: () => OnSessionStarted?.Invoke(),
+            beginWork: () => RegistrationClient!.StartRegistration(_config),
+            teardownSteps: BuildTeardownSteps);
     }
 
     private void Build(IPAddress localAddress)

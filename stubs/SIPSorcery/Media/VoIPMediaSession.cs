@@ -1,0 +1,246 @@
+// Part of the SIP and RTP library replacement (see README.md): one RTP audio stream (RFC 3550)
+// with its SDP offer and answer (RFC 3264) and RFC 4733 telephone events.
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using SIPSorcery.Net;
+using SIPSorcery.Sys;
+using SIPSorceryMedia.Abstractions;
+
+namespace SIPSorcery.Media;
+
+public sealed class VoIPMediaSessionConfig
+{
+    public MediaEndPoints? MediaEndPoint { get; set; }
+    public IPAddress? BindAddress { get; set; }
+    public PortRange? RtpPortRange { get; set; }
+}
+
+public sealed class VoIPMediaSession
+{
+    private const int TelephoneEventPayloadType = 101;
+    private const int SamplesPer20Ms = 160;
+
+    private readonly object _gate = new();
+    private readonly Socket _socket;
+    private readonly IPAddress _address;
+    private readonly IAudioSource? _source;
+    private readonly IAudioSink? _sink;
+    private readonly List<AudioFormat> _formats;
+    private readonly long _sessionId = Random.Shared.NextInt64(1, long.MaxValue);
+    private readonly uint _ssrc = (uint)RandomNumberGenerator.GetInt32(int.MaxValue);
+    private ushort _sequence = (ushort)Random.Shared.Next(ushort.MaxValue);
+    private uint _timestamp = (uint)Random.Shared.Next();
+    private AudioFormat? _format;
+    private int? _telephoneEvent = TelephoneEventPayloadType;
+    private IPEndPoint? _remote;
+    private uint? _lastEventTimestamp;
+    private bool _started;
+    private bool _closed;
+
+    /// <summary>Binds the RTP socket: the first free even port of the range, or any port without one.</summary>
+    public VoIPMediaSession(VoIPMediaSessionConfig config)
+    {
+        _source = config.MediaEndPoint?.AudioSource;
+        _sink = config.MediaEndPoint?.AudioSink;
+        _address = config.BindAddress ?? IPAddress.Any;
+        _socket = Bind(_address, config.RtpPortRange);
+        // The formats that both the source and the sink support; the one alone when the other is missing.
+        var sourceFormats = _source?.GetAudioSourceFormats();
+        var sinkFormats = _sink?.GetAudioSinkFormats();
+        _formats = (sourceFormats ?? sinkFormats ?? [])
+            .Where(f => sinkFormats is null || sourceFormats is null || sinkFormats.Any(s => s.Codec == f.Codec))
+            .DistinctBy(f => f.Codec)
+            .OrderBy(f => f.Codec)
+            .ToList();
+    }
+
+    internal event Action<byte, int>? DtmfReceived;
+
+    private static Socket Bind(IPAddress address, PortRange? range)
+    {
+        foreach (var port in range?.EvenPorts() ?? [0])
+        {
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            try
+            {
+                socket.Bind(new IPEndPoint(address, port));
+                return socket;
+            }
+            catch (SocketException)
+            {
+                socket.Dispose();
+            }
+        }
+        throw new SocketException((int)SocketError.AddressAlreadyInUse);
+    }
+
+    private int LocalPort => ((IPEndPoint)_socket.LocalEndPoint!).Port;
+
+    internal string CreateOffer() => SdpDescription.Write(_address, _sessionId, LocalPort, _formats, TelephoneEventPayloadType);
+
+    /// <summary>Takes the first offered format this session has; null when there is none.</summary>
+    internal string? CreateAnswer(string? offer)
+    {
+        if (!Apply(offer)) return null;
+        return SdpDescription.Write(_address, _sessionId, LocalPort, [_format!.Value], _telephoneEvent);
+    }
+
+    internal bool ApplyAnswer(string? answer) => Apply(answer);
+
+    private bool Apply(string? sdp)
+    {
+        var remote = SdpDescription.Parse(sdp);
+        if (remote is null) return false;
+        foreach (var (payloadType, name) in remote.Payloads)
+        {
+            if (_formats.FirstOrDefault(f => f.Codec.ToString().Equals(name, StringComparison.OrdinalIgnoreCase)) is not { ClockRate: > 0 } format) continue;
+            lock (_gate)
+            {
+                _format = new AudioFormat(format.Codec, payloadType, format.ClockRate, 1);
+                _remote = remote.AudioEndPoint;
+                _telephoneEvent = remote.Payloads
+                    .Where(p => p.Name.Equals("telephone-event", StringComparison.OrdinalIgnoreCase))
+                    .Select(p => (int?)p.PayloadType).FirstOrDefault();
+            }
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>Once the call is up: the agreed format to the source and sink, then audio both ways.</summary>
+    internal void Start()
+    {
+        AudioFormat format;
+        lock (_gate)
+        {
+            if (_started || _closed || _format is null) return;
+            _started = true;
+            format = _format.Value;
+        }
+        if (_source is not null)
+        {
+            _source.SetAudioSourceFormat(format);
+            _source.OnAudioSourceEncodedSample += SendAudio;
+            _ = _source.StartAudio();
+        }
+        if (_sink is not null)
+        {
+            _sink.SetAudioSinkFormat(format);
+            _ = _sink.StartAudioSink();
+        }
+        _ = ReceiveAsync(format);
+    }
+
+    private void SendAudio(uint durationRtpUnits, byte[] sample)
+    {
+        lock (_gate)
+        {
+            if (_closed || _remote is null || _format is null) return;
+            Send(RtpPacket.Write(_format.Value.FormatID, false, _sequence++, _timestamp, _ssrc, sample));
+            _timestamp += durationRtpUnits;
+        }
+    }
+
+    /// <summary>One key press as RFC 4733 events: 100 ms of tone in 20 ms packets, then the end packet three times.</summary>
+    internal async Task SendDtmf(byte tone)
+    {
+        int payloadType;
+        uint timestamp;
+        lock (_gate)
+        {
+            if (!_started || _closed || _telephoneEvent is null) return;
+            payloadType = _telephoneEvent.Value;
+            timestamp = _timestamp;
+        }
+        for (var step = 1; step <= 5; step++)
+        {
+            SendEvent(payloadType, tone, timestamp, step * SamplesPer20Ms, step == 1, false);
+            await Task.Delay(20);
+        }
+        for (var i = 0; i < 3; i++) SendEvent(payloadType, tone, timestamp, 5 * SamplesPer20Ms, false, true);
+    }
+
+    private void SendEvent(int payloadType, byte tone, uint timestamp, int duration, bool marker, bool end)
+    {
+        // Event, E bit with volume 10 (-10 dBm0), duration in RTP units.
+        byte[] payload = [tone, (byte)((end ? 0x80 : 0) | 10), (byte)(duration >> 8), (byte)duration];
+        lock (_gate)
+        {
+            if (!_closed && _remote is not null) Send(RtpPacket.Write(payloadType, marker, _sequence++, timestamp, _ssrc, payload));
+        }
+    }
+
+    private void Send(byte[] packet)
+    {
+        try
+        {
+            _socket.SendTo(packet, _remote!);
+        }
+        catch (SocketException)
+        {
+            // A lost RTP packet is not an error for the call.
+        }
+    }
+
+    private async Task ReceiveAsync(AudioFormat format)
+    {
+        var buffer = new byte[2048];
+        while (true)
+        {
+            SocketReceiveFromResult result;
+            try
+            {
+                result = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0));
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionRefused)
+            {
+                continue;
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            if (RtpPacket.Parse(buffer, result.ReceivedBytes) is not { } packet) continue;
+            try
+            {
+                if (packet.PayloadType == _telephoneEvent) OnTelephoneEvent(packet);
+                else if (packet.PayloadType == format.FormatID)
+                    _sink?.GotEncodedMediaFrame(new EncodedAudioFrame(0, format, (uint)(packet.Payload.Length * 1000 / format.ClockRate), packet.Payload));
+            }
+            catch (Exception)
+            {
+                // A sink's fault drops that packet only.
+            }
+        }
+    }
+
+    /// <summary>A key press is reported once, at its first end packet (the end packet is repeated).</summary>
+    private void OnTelephoneEvent(RtpPacket packet)
+    {
+        if (packet.Payload.Length < 4 || (packet.Payload[1] & 0x80) == 0) return;
+        lock (_gate)
+        {
+            if (_lastEventTimestamp == packet.Timestamp) return;
+            _lastEventTimestamp = packet.Timestamp;
+        }
+        DtmfReceived?.Invoke(packet.Payload[0], (packet.Payload[2] << 8) | packet.Payload[3]);
+    }
+
+    /// <param name="reason">Accepted for the program's call; nothing records it.</param>
+    public void Close(string reason)
+    {
+        lock (_gate)
+        {
+            if (_closed) return;
+            _closed = true;
+        }
+        if (_source is not null)
+        {
+            _source.OnAudioSourceEncodedSample -= SendAudio;
+            _ = _source.CloseAudio();
+        }
+        _ = _sink?.CloseAudioSink();
+        _socket.Dispose();
+    }
+}
