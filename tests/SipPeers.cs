@@ -170,7 +170,7 @@ public abstract class SessionTests : IDisposable
         }
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         foreach (var session in _started) session.Stop();
     }
