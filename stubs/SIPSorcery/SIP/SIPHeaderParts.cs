@@ -21,8 +21,6 @@ public sealed class SIPParameters
     internal string? Get(string name) =>
         _items.FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
 
-    internal bool Has(string name) => _items.Any(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-
     internal void Set(string name, string? value)
     {
         var index = _items.FindIndex(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
