@@ -41,15 +41,6 @@ public sealed class AudioExtrasSource : IAudioSource
     public List<AudioFormat> GetAudioSourceFormats() => _encoder.SupportedFormats;
     public void SetAudioSourceFormat(AudioFormat audioFormat) => _pacer.Format = audioFormat;
 
-    public Task StartAudio()
-    {
-        _pacer.Start();
-        return Task.CompletedTask;
-    }
-
-    public Task CloseAudio()
-    {
-        _pacer.Stop();
-        return Task.CompletedTask;
-    }
+    public Task StartAudio() => _pacer.Start();
+    public Task CloseAudio() => _pacer.Stop();
 }

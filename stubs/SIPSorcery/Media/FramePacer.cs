@@ -11,14 +11,21 @@ internal sealed class FramePacer(AudioEncoder encoder, Func<int, short[]> nextSa
     public AudioFormat Format { get; set; }
     public bool Paused { get; set; }
 
-    public void Start()
+    public Task Start()
     {
-        if (_running is not null) return;
-        _running = new CancellationTokenSource();
-        _ = RunAsync(_running.Token);
+        if (_running is null)
+        {
+            _running = new CancellationTokenSource();
+            _ = RunAsync(_running.Token);
+        }
+        return Task.CompletedTask;
     }
 
-    public void Stop() => _running?.Cancel();
+    public Task Stop()
+    {
+        _running?.Cancel();
+        return Task.CompletedTask;
+    }
 
     private async Task RunAsync(CancellationToken token)
     {

@@ -129,7 +129,7 @@ public sealed class VoIPMediaSession
             _sink.SetAudioSinkFormat(format);
             _ = _sink.StartAudioSink();
         }
-        _ = ReceiveAsync(format);
+        _ = UdpReceiveLoop.RunAsync(_socket, (data, length, _) => OnRtp(format, data, length));
     }
 
     private void SendAudio(uint durationRtpUnits, byte[] sample)
@@ -183,35 +183,18 @@ public sealed class VoIPMediaSession
         }
     }
 
-    private async Task ReceiveAsync(AudioFormat format)
+    private void OnRtp(AudioFormat format, byte[] data, int length)
     {
-        var buffer = new byte[2048];
-        while (true)
+        if (RtpPacket.Parse(data, length) is not { } packet) return;
+        try
         {
-            SocketReceiveFromResult result;
-            try
-            {
-                result = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0));
-            }
-            catch (SocketException ex) when (ex.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionRefused)
-            {
-                continue;
-            }
-            catch (Exception)
-            {
-                return;
-            }
-            if (RtpPacket.Parse(buffer, result.ReceivedBytes) is not { } packet) continue;
-            try
-            {
-                if (packet.PayloadType == _telephoneEvent) OnTelephoneEvent(packet);
-                else if (packet.PayloadType == format.FormatID)
-                    _sink?.GotEncodedMediaFrame(new EncodedAudioFrame(0, format, (uint)(packet.Payload.Length * 1000 / format.ClockRate), packet.Payload));
-            }
-            catch (Exception)
-            {
-                // A sink's fault drops that packet only.
-            }
+            if (packet.PayloadType == _telephoneEvent) OnTelephoneEvent(packet);
+            else if (packet.PayloadType == format.FormatID)
+                _sink?.GotEncodedMediaFrame(new EncodedAudioFrame(0, format, (uint)(packet.Payload.Length * 1000 / format.ClockRate), packet.Payload));
+        }
+        catch (Exception)
+        {
+            // A sink's fault drops that packet only.
         }
     }
 

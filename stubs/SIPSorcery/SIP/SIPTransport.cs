@@ -3,6 +3,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using SIPSorcery.Net;
 
 namespace SIPSorcery.SIP;
 
@@ -29,28 +30,7 @@ public sealed class SIPUDPChannel
 
     internal SIPEndPoint LocalSIPEndPoint { get; }
 
-    internal async Task ReceiveAsync(Action<byte[], int, IPEndPoint> onReceive)
-    {
-        var buffer = new byte[65535];
-        while (true)
-        {
-            SocketReceiveFromResult result;
-            try
-            {
-                result = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0));
-            }
-            catch (SocketException ex) when (ex.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionRefused)
-            {
-                // An ICMP error for an earlier send (Windows reports it here): the socket still works.
-                continue;
-            }
-            catch (Exception)
-            {
-                return;
-            }
-            onReceive(buffer, result.ReceivedBytes, (IPEndPoint)result.RemoteEndPoint);
-        }
-    }
+    internal Task ReceiveAsync(Action<byte[], int, IPEndPoint> onReceive) => UdpReceiveLoop.RunAsync(_socket, onReceive);
 
     internal void Send(string message, SIPEndPoint destination) =>
         _socket.SendTo(Encoding.UTF8.GetBytes(message), destination.GetIPEndPoint());

@@ -29,17 +29,8 @@ public sealed class WindowsAudioEndPoint : IAudioSource
     public void SetAudioSourceFormat(AudioFormat audioFormat) => _pacer.Format = audioFormat;
     public void RestrictFormats(Func<AudioFormat, bool> filter) => _formats = _formats.Where(filter).ToList();
 
-    public Task StartAudio()
-    {
-        _pacer.Start();
-        return Task.CompletedTask;
-    }
-
-    public Task CloseAudio()
-    {
-        _pacer.Stop();
-        return Task.CompletedTask;
-    }
+    public Task StartAudio() => _pacer.Start();
+    public Task CloseAudio() => _pacer.Stop();
 
     public Task PauseAudio()
     {
