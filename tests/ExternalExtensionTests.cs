@@ -45,12 +45,12 @@ public class ExternalExtensionTests : SessionTests
         return await result.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
-    private static async Task<SIPResponse?> Dial(Phone phone, string caller, string number)
+    private static async Task<SIPResponse?> Dial(Phone phone, string caller, string number, SIPSorcery.Media.VoIPMediaSession? media = null)
     {
         var result = new TaskCompletionSource<SIPResponse?>();
         phone.Agent.ClientCallAnswered += (_, response) => result.TrySetResult(response);
         phone.Agent.ClientCallFailed += (_, _, response) => result.TrySetResult(response);
-        _ = phone.Agent.Call(new SIPCallDescriptor($"sip:{number}@127.0.0.2", null) { Username = caller, Password = "password-" + caller }, phone.Media, 10);
+        _ = phone.Agent.Call(new SIPCallDescriptor($"sip:{number}@127.0.0.2", null) { Username = caller, Password = "password-" + caller }, media ?? phone.Media, 10);
         return await result.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
@@ -122,7 +122,7 @@ public class ExternalExtensionTests : SessionTests
     }
 
     [Fact]
-    public async Task GatewayRefusesUnregisteredCallerUnregisteredTargetAndSecondCall()
+    public async Task GatewayRefusesUnregisteredCallerUnregisteredTargetSecondCallAndNoCommonCodec()
     {
         await StartGatewayAsync();
         var (a, b, c) = (NewPhone(1), NewPhone(2), NewPhone(3));
@@ -135,6 +135,12 @@ public class ExternalExtensionTests : SessionTests
         b.AnswerCalls();
         Assert.Equal(200, (await Dial(a, "1001", "1002"))!.StatusCode);
         Assert.Equal(486, (await Dial(c, "1003", "1002"))!.StatusCode);
+
+        // The bridge relays PCMU only: a caller offering PCMA alone gets 488.
+        a.Agent.Hangup();
+        await Eventually(() => !b.Agent.IsCallActive);
+        var pcmaOnly = Phone.NewMedia("127.0.0.3", new CaptureSink(SIPSorceryMedia.Abstractions.AudioCodecsEnum.PCMA));
+        Assert.Equal(488, (await Dial(a, "1001", "1002", pcmaOnly))!.StatusCode);
     }
 
     public override void Dispose()

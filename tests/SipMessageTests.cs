@@ -23,7 +23,7 @@ public class SipMessageTests
         "c: application/sdp\r\n" +
         "l: 5\r\n\r\nv=0\r\nignored";
 
-    private static SIPTransport Listen(int port, ConcurrentQueue<SIPRequest> received, bool ring)
+    internal static SIPTransport Listen(int port, ConcurrentQueue<SIPRequest> received, bool ring)
     {
         var transport = new SIPTransport();
         transport.AddSIPChannel(new SIPUDPChannel(IPAddress.Loopback, port));

@@ -8,12 +8,12 @@ using SIPSorceryMedia.Abstractions;
 namespace HikariDenwaPbx.Tests;
 
 /// <summary>Keeps the decoded audio that a media session receives.</summary>
-internal sealed class CaptureSink : IAudioSink
+internal sealed class CaptureSink(params AudioCodecsEnum[] only) : IAudioSink
 {
     private readonly AudioEncoder _codec = new();
     public readonly ConcurrentQueue<short[]> Frames = new();
 
-    public List<AudioFormat> GetAudioSinkFormats() => _codec.SupportedFormats;
+    public List<AudioFormat> GetAudioSinkFormats() => _codec.SupportedFormats.Where(f => only.Length == 0 || only.Contains(f.Codec)).ToList();
     public void SetAudioSinkFormat(AudioFormat audioFormat) { }
     public void GotEncodedMediaFrame(EncodedAudioFrame frame) => Frames.Enqueue(_codec.DecodeAudio(frame.EncodedAudio, frame.AudioFormat));
     public Task StartAudioSink() => Task.CompletedTask;
