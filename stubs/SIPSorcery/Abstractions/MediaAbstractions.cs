@@ -30,10 +30,18 @@ public readonly struct AudioFormat
     public int RtpClockRate => ClockRate;
 }
 
-public sealed class EncodedAudioFrame(int streamIndex, AudioFormat audioFormat, uint durationMilliseconds, byte[] encodedAudio)
+public sealed class EncodedAudioFrame
 {
-    public AudioFormat AudioFormat { get; } = audioFormat;
-    public byte[] EncodedAudio { get; } = encodedAudio;
+    /// <param name="streamIndex">Accepted for the program's call; a session here has one audio stream.</param>
+    /// <param name="durationMilliseconds">Accepted for the program's call; the sinks here take the length from the audio.</param>
+    public EncodedAudioFrame(int streamIndex, AudioFormat audioFormat, uint durationMilliseconds, byte[] encodedAudio)
+    {
+        AudioFormat = audioFormat;
+        EncodedAudio = encodedAudio;
+    }
+
+    public AudioFormat AudioFormat { get; }
+    public byte[] EncodedAudio { get; }
 }
 
 public delegate void EncodedSampleDelegate(uint durationRtpUnits, byte[] sample);

@@ -1,11 +1,13 @@
 // Part of the SIP and RTP library replacement (see README.md): what an outgoing call needs.
 namespace SIPSorcery.SIP.App;
 
-/// <param name="uri">The request URI of the INVITE.</param>
-/// <param name="content">Accepted for the program's call; the INVITE's body is always the media session's offer.</param>
-public sealed class SIPCallDescriptor(string uri, string? content)
+public sealed class SIPCallDescriptor
 {
-    internal string Uri { get; } = uri;
+    /// <param name="uri">The request URI of the INVITE.</param>
+    /// <param name="content">Accepted for the program's call; the INVITE's body is always the media session's offer.</param>
+    public SIPCallDescriptor(string uri, string? content) => Uri = uri;
+
+    internal string Uri { get; }
     /// <summary>The user of the From built when From is not given, and the digest user when AuthUsername is not.</summary>
     public string? Username { get; set; }
     public string? AuthUsername { get; set; }
