@@ -144,16 +144,13 @@ public sealed class SIPRegistrationUserAgent
         {
             var transaction = _transport.SendTransaction(_registrar, CreateRegister(expiry));
             var response = await transaction.WaitFinalAsync(ClientTransaction.Timeout);
-            if (answered || response?.Status is not (SIPResponseStatusCodesEnum.Unauthorised or SIPResponseStatusCodesEnum.ProxyAuthenticationRequired) ||
-                response.Header.AuthenticationHeaders.FirstOrDefault(h => h.IsChallenge) is not { } challenge)
-                return response;
+            if (answered || response?.Challenge is not { } challenge) return response;
             _challenge = challenge;
             _nonceCount = 0;
         }
     }
 
-    private SIPURI Contact => _contact ??
-        SIPURI.ParseSIPURI($"sip:{_username}@{_transport.LocalSIPEndPoint.Address}:{_transport.LocalSIPEndPoint.Port}");
+    private SIPURI Contact => _contact ?? _transport.LocalURI(_username);
 
     private SIPRequest CreateRegister(long expiry)
     {
@@ -167,13 +164,7 @@ public sealed class SIPRegistrationUserAgent
         foreach (var line in _customHeaders) request.Header.Add(line);
         // Credentials from the last challenge go with every later REGISTER, with the nonce count raised.
         if (_challenge is { } challenge)
-        {
-            var type = challenge.AuthorisationType == SIPAuthorisationHeadersEnum.ProxyAuthenticate
-                ? SIPAuthorisationHeadersEnum.ProxyAuthorization
-                : SIPAuthorisationHeadersEnum.Authorize;
-            request.Header.AuthenticationHeaders = [new SIPAuthenticationHeader(type,
-                challenge.SIPDigest.Answer(_username, _password, SIPMethodsEnum.REGISTER, uri.ToString(), Interlocked.Increment(ref _nonceCount), _cnonce))];
-        }
+            request.Header.AuthenticationHeaders = [challenge.Answer(_username, _password, SIPMethodsEnum.REGISTER, uri.ToString(), Interlocked.Increment(ref _nonceCount), _cnonce)];
         return request;
     }
 

@@ -102,9 +102,8 @@ public sealed class SIPUserAgent
             IsCalling = true;
             _cancelRequested = false;
         }
-        var local = _transport.LocalSIPEndPoint;
         var uri = SIPURI.ParseSIPURI(descriptor.Uri);
-        var from = NameAddr.Parse(descriptor.From ?? $"sip:{descriptor.Username ?? "anonymous"}@{local.Address}:{local.Port}");
+        var from = NameAddr.Parse(descriptor.From ?? _transport.LocalURI(descriptor.Username ?? "anonymous").ToString());
         from.Parameters.Set("tag", SIPMessage.NewTag());
         var to = NameAddr.Parse($"<{uri}>");
         var callId = SIPMessage.NewCallId();
@@ -134,12 +133,9 @@ public sealed class SIPUserAgent
                     SendCancel(transaction);
                     return Fail("No answer within the ring timeout.", null);
                 }
-                if (credentials is null && !_cancelRequested && final.Status is SIPResponseStatusCodesEnum.Unauthorised or SIPResponseStatusCodesEnum.ProxyAuthenticationRequired &&
-                    final.Header.AuthenticationHeaders.FirstOrDefault(h => h.IsChallenge) is { } challenge)
+                if (credentials is null && !_cancelRequested && final.Challenge is { } challenge)
                 {
-                    credentials = new SIPAuthenticationHeader(
-                        challenge.AuthorisationType == SIPAuthorisationHeadersEnum.ProxyAuthenticate ? SIPAuthorisationHeadersEnum.ProxyAuthorization : SIPAuthorisationHeadersEnum.Authorize,
-                        challenge.SIPDigest.Answer(descriptor.AuthUsername ?? descriptor.Username ?? "", descriptor.Password ?? "", SIPMethodsEnum.INVITE, uri.ToString(), 1, SIPMessage.NewTag()));
+                    credentials = challenge.Answer(descriptor.AuthUsername ?? descriptor.Username ?? "", descriptor.Password ?? "", SIPMethodsEnum.INVITE, uri.ToString(), 1, SIPMessage.NewTag());
                     continue;
                 }
                 if (final.StatusCode >= 300) return Fail($"{final.StatusCode} {final.ReasonPhrase}", final);
@@ -147,7 +143,7 @@ public sealed class SIPUserAgent
                 var dialogue = new SIPDialogue(callId, from, final.Header.To!.Value, final.Header.Contact.FirstOrDefault()?.ContactURI ?? uri, destination, cseq);
                 _transport.SendRequest(destination, dialogue.CreateRequest(SIPMethodsEnum.ACK, _transport, nextCSeq: false));
                 // Answered after a cancel, or with no usable answer: the call is ended at once.
-                if (_cancelRequested || !media.ApplyAnswer(final.Body))
+                if (_cancelRequested || !media.ApplyRemote(final.Body))
                 {
                     _transport.SendTransaction(destination, dialogue.CreateRequest(SIPMethodsEnum.BYE, _transport));
                     return Fail(_cancelRequested ? "Cancelled." : "The answer has no usable audio format.", final);
@@ -193,14 +189,8 @@ public sealed class SIPUserAgent
         if (pending is not null) SendCancel(pending);
     }
 
-    private void SendCancel(ClientTransaction invite)
-    {
-        var request = invite.Request;
-        var cancel = SIPRequest.Create(SIPMethodsEnum.CANCEL, request.URI, _transport, request.Header.From!.Value, request.Header.To!.Value,
-            request.Header.CallId!, request.Header.CSeq);
-        cancel.Header.Vias.Via[0] = request.Header.Vias.TopViaHeader.CopyOf();
-        _transport.SendTransaction(invite.Destination, cancel);
-    }
+    private void SendCancel(ClientTransaction invite) =>
+        _transport.SendTransaction(invite.Destination, invite.InTransaction(SIPMethodsEnum.CANCEL, invite.Request.Header.To!.Value));
 
     private void StartCall(SIPDialogue dialogue, VoIPMediaSession media)
     {
@@ -264,9 +254,5 @@ public sealed class SIPUserAgent
         _transport.SIPTransportRequestReceived -= OnTransportRequest;
     }
 
-    private SIPContactHeader ContactHeader(string? user)
-    {
-        var local = _transport.LocalSIPEndPoint;
-        return new SIPContactHeader(NameAddr.Parse($"<sip:{(user is null ? "" : user + "@")}{local.Address}:{local.Port}>"));
-    }
+    private SIPContactHeader ContactHeader(string? user) => new(NameAddr.Parse($"<{_transport.LocalURI(user)}>"));
 }

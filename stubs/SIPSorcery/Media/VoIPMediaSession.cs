@@ -82,13 +82,12 @@ public sealed class VoIPMediaSession
     /// <summary>Takes the first offered format this session has; null when there is none.</summary>
     internal string? CreateAnswer(string? offer)
     {
-        if (!Apply(offer)) return null;
+        if (!ApplyRemote(offer)) return null;
         return SdpDescription.Write(_address, _sessionId, LocalPort, [_format!.Value], _telephoneEvent);
     }
 
-    internal bool ApplyAnswer(string? answer) => Apply(answer);
-
-    private bool Apply(string? sdp)
+    /// <summary>Takes the other party's (offer or answer) first format that this session has, and where it wants its RTP.</summary>
+    internal bool ApplyRemote(string? sdp)
     {
         var remote = SdpDescription.Parse(sdp);
         if (remote is null) return false;

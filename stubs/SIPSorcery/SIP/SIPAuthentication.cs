@@ -73,6 +73,11 @@ public sealed class SIPAuthenticationHeader
 
     internal bool IsChallenge => AuthorisationType is SIPAuthorisationHeadersEnum.WWWAuthenticate or SIPAuthorisationHeadersEnum.ProxyAuthenticate;
 
+    /// <summary>The Authorization (Proxy-Authorization for a proxy's challenge) that answers this challenge for one request.</summary>
+    internal SIPAuthenticationHeader Answer(string username, string password, SIPMethodsEnum method, string uri, int nonceCount, string cnonce) =>
+        new(AuthorisationType == SIPAuthorisationHeadersEnum.ProxyAuthenticate ? SIPAuthorisationHeadersEnum.ProxyAuthorization : SIPAuthorisationHeadersEnum.Authorize,
+            SIPDigest.Answer(username, password, method, uri, nonceCount, cnonce));
+
     internal string HeaderName => AuthorisationType switch
     {
         SIPAuthorisationHeadersEnum.WWWAuthenticate => "WWW-Authenticate",

@@ -119,12 +119,6 @@ public sealed class SIPFromHeader
 
     public SIPURI FromURI => Value.URI;
 
-    internal string? FromTag
-    {
-        get => Value.Parameters.Get("tag");
-        set => Value.Parameters.Set("tag", value);
-    }
-
     public override string ToString() => Value.ToString();
 }
 

@@ -53,6 +53,11 @@ public sealed class SIPResponse
     public SIPResponseStatusCodesEnum Status { get; }
     public int StatusCode => (int)Status;
     internal string ReasonPhrase { get; }
+    /// <summary>The digest challenge of a 401 or 407; null for any other response.</summary>
+    internal SIPAuthenticationHeader? Challenge =>
+        Status is SIPResponseStatusCodesEnum.Unauthorised or SIPResponseStatusCodesEnum.ProxyAuthenticationRequired
+            ? Header.AuthenticationHeaders.FirstOrDefault(h => h.IsChallenge)
+            : null;
     public SIPHeader Header { get; }
     public string? Body { get; set; }
     /// <summary>Where a response is sent: the address and port its request came from.</summary>

@@ -58,6 +58,10 @@ public sealed class SIPTransport
 
     internal SIPEndPoint LocalSIPEndPoint => _channel?.LocalSIPEndPoint ?? throw new InvalidOperationException("No SIP channel.");
 
+    /// <summary>sip:[user@]address:port of this transport's channel.</summary>
+    internal SIPURI LocalURI(string? user) =>
+        SIPURI.ParseSIPURI($"sip:{(user is null ? "" : user + "@")}{LocalSIPEndPoint.Address}:{LocalSIPEndPoint.Port}");
+
     public void AddSIPChannel(SIPUDPChannel channel)
     {
         _channel = channel;
@@ -215,8 +219,14 @@ internal sealed class ClientTransaction(SIPTransport transport, SIPEndPoint dest
     /// <summary>The final response, or null when none came within the timeout.</summary>
     public async Task<SIPResponse?> WaitFinalAsync(TimeSpan timeout)
     {
-        var done = await Task.WhenAny(_final.Task, Task.Delay(timeout));
-        return done == _final.Task ? await _final.Task : null;
+        try
+        {
+            return await _final.Task.WaitAsync(timeout);
+        }
+        catch (TimeoutException)
+        {
+            return null;
+        }
     }
 
     public void OnResponse(SIPResponse response)
@@ -228,12 +238,19 @@ internal sealed class ClientTransaction(SIPTransport transport, SIPEndPoint dest
         }
         // RFC 3261 17.1.1.3: the INVITE transaction itself acknowledges a non-2xx final response.
         if (Request.Method == SIPMethodsEnum.INVITE && response.StatusCode >= 300)
-        {
-            var ack = SIPRequest.Create(SIPMethodsEnum.ACK, Request.URI, transport, Request.Header.From!.Value, response.Header.To!.Value, Request.Header.CallId!, Request.Header.CSeq);
-            ack.Header.Vias.Via[0] = Request.Header.Vias.TopViaHeader.CopyOf();
-            transport.SendRequest(Destination, ack);
-        }
+            transport.SendRequest(Destination, InTransaction(SIPMethodsEnum.ACK, response.Header.To!.Value));
         _final.TrySetResult(response);
+    }
+
+    /// <summary>
+    /// A CANCEL or a non-2xx ACK: the request's URI, From, Call-ID, CSeq number and Via branch
+    /// (RFC 3261 9.1 and 17.1.1.3), with the given To.
+    /// </summary>
+    public SIPRequest InTransaction(SIPMethodsEnum method, NameAddr to)
+    {
+        var request = SIPRequest.Create(method, Request.URI, transport, Request.Header.From!.Value, to, Request.Header.CallId!, Request.Header.CSeq);
+        request.Header.Vias.Via[0] = Request.Header.Vias.TopViaHeader.CopyOf();
+        return request;
     }
 
     public void Abort() => _final.TrySetResult(null);
