@@ -45,14 +45,8 @@ public class ExternalExtensionTests : SessionTests
         return await result.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
-    private static async Task<SIPResponse?> Dial(Phone phone, string caller, string number, SIPSorcery.Media.VoIPMediaSession? media = null)
-    {
-        var result = new TaskCompletionSource<SIPResponse?>();
-        phone.Agent.ClientCallAnswered += (_, response) => result.TrySetResult(response);
-        phone.Agent.ClientCallFailed += (_, _, response) => result.TrySetResult(response);
-        _ = phone.Agent.Call(new SIPCallDescriptor($"sip:{number}@127.0.0.2", null) { Username = caller, Password = "password-" + caller }, media ?? phone.Media, 10);
-        return await result.Task.WaitAsync(TimeSpan.FromSeconds(10));
-    }
+    private static Task<SIPResponse?> Dial(Phone phone, string caller, string number, SIPSorcery.Media.VoIPMediaSession? media = null) =>
+        Dial(phone.Agent, new SIPCallDescriptor($"sip:{number}@127.0.0.2", null) { Username = caller, Password = "password-" + caller }, media ?? phone.Media);
 
     [Fact]
     public async Task PhoneRegistersWithDigest()
@@ -79,10 +73,7 @@ public class ExternalExtensionTests : SessionTests
         await a.Agent.SendDtmf(5);
         await Eventually(() => b.Tones.Contains((byte)5));
 
-        var hungup = new TaskCompletionSource();
-        a.Agent.OnCallHungup += _ => hungup.TrySetResult();
-        b.Agent.Hangup();
-        await hungup.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await HangUpReaches(a.Agent, b.Agent.Hangup);
     }
 
     [Fact]
@@ -97,10 +88,7 @@ public class ExternalExtensionTests : SessionTests
         Assert.Equal("0312345678", invite.Header.From!.FromURI.User);
         Assert.Equal("line-user", invite.Header.AuthenticationHeaders.Single().SIPDigest.Username);
 
-        var hungup = new TaskCompletionSource();
-        _line.Calls.Single().Agent.OnCallHungup += _ => hungup.TrySetResult();
-        a.Agent.Hangup();
-        await hungup.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await HangUpReaches(_line.Calls.Single().Agent, a.Agent.Hangup);
     }
 
     [Fact]

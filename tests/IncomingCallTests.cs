@@ -6,14 +6,11 @@ namespace HikariDenwaPbx.Tests;
 public class IncomingCallTests : SessionTests
 {
     /// <summary>The line's peer calls the session's transport from the registrar's address.</summary>
-    private static (SIPUserAgent Caller, Task<bool> Calling, TaskCompletionSource<SIPResponse?> Result) CallIn(LinePeer peer, string number, params string[] headers)
+    private static (SIPUserAgent Caller, Task<SIPResponse?> Result) CallIn(LinePeer peer, string number, params string[] headers)
     {
         var caller = new SIPUserAgent(peer.Transport, null);
-        var result = new TaskCompletionSource<SIPResponse?>();
-        caller.ClientCallAnswered += (_, response) => result.TrySetResult(response);
-        caller.ClientCallFailed += (_, _, response) => result.TrySetResult(response);
         var descriptor = new SIPCallDescriptor($"sip:{number}@127.0.0.1:15070", null) { From = "<sip:0399990000@hikari.test>", CustomHeaders = [.. headers] };
-        return (caller, caller.Call(descriptor, Phone.NewMedia("127.0.0.1", new CaptureSink()), 30), result);
+        return (caller, Dial(caller, descriptor, Phone.NewMedia("127.0.0.1", new CaptureSink())));
     }
 
     [Fact]
@@ -27,13 +24,13 @@ public class IncomingCallTests : SessionTests
         line.OnIncomingCallOffered += (_, _, called) => offered.TrySetResult(called);
         line.OnCallStateChanged += (id, active) => states.Add((id, active));
 
-        var (caller, _, result) = CallIn(peer, "0312345678", "Session-Expires: 1800;refresher=uac");
+        var (caller, result) = CallIn(peer, "0312345678", "Session-Expires: 1800;refresher=uac");
         Assert.Equal("0312345678", await offered.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.True(line.TryClaimIncomingCall("内線1"));
         Assert.False(line.TryClaimIncomingCall("内線2"));
         await line.AnswerClaimedCallAsync("内線1", AudioPan.Left);
 
-        var ok = await result.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        var ok = await result.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(200, ok!.StatusCode);
         Assert.Contains("Session-Expires: 1800;refresher=uac", ok.Header.UnknownHeaders);
         Assert.Equal("timer", ok.Header.Require);
@@ -41,10 +38,7 @@ public class IncomingCallTests : SessionTests
         Assert.DoesNotContain("telephone-event", ok.Body);
         Assert.Equal(System.Text.Encoding.UTF8.GetByteCount(ok.Body!), ok.Header.ContentLength);
 
-        var hungup = new TaskCompletionSource();
-        caller.OnCallHungup += _ => hungup.TrySetResult();
-        line.HangupClaimedCall("内線1");
-        await hungup.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await HangUpReaches(caller, () => line.HangupClaimedCall("内線1"));
         Assert.Equal([("内線1", true), ("内線1", false)], states);
     }
 
@@ -62,16 +56,16 @@ public class IncomingCallTests : SessionTests
         var first = CallIn(peer, "0312345678");
         var callId = await offered.Task.WaitAsync(TimeSpan.FromSeconds(5));
         var second = CallIn(peer, "0312345678");
-        Assert.Equal(486, (await second.Result.Task.WaitAsync(TimeSpan.FromSeconds(5)))!.StatusCode);
+        Assert.Equal(486, (await second.Result.WaitAsync(TimeSpan.FromSeconds(5)))!.StatusCode);
 
         first.Caller.Cancel();
         Assert.Equal(callId, await withdrawn.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        Assert.Equal(487, (await first.Result.Task.WaitAsync(TimeSpan.FromSeconds(5)))!.StatusCode);
+        Assert.Equal(487, (await first.Result.WaitAsync(TimeSpan.FromSeconds(5)))!.StatusCode);
 
         // No extension takes this called number.
         line.SetExtensionAssignedNumber("内線1", "0311111111");
         var other = CallIn(peer, "0312345678");
-        Assert.Equal(486, (await other.Result.Task.WaitAsync(TimeSpan.FromSeconds(5)))!.StatusCode);
+        Assert.Equal(486, (await other.Result.WaitAsync(TimeSpan.FromSeconds(5)))!.StatusCode);
     }
 
     [Fact]
@@ -84,15 +78,12 @@ public class IncomingCallTests : SessionTests
         var states = new List<(string?, bool)>();
         line.OnCallStateChanged += (id, active) => states.Add((id, active));
 
-        var (caller, _, result) = CallIn(peer, "0312345678");
-        var ok = await result.Task.WaitAsync(TimeSpan.FromSeconds(6));
+        var (caller, result) = CallIn(peer, "0312345678");
+        var ok = await result.WaitAsync(TimeSpan.FromSeconds(6));
         Assert.Contains("Session-Expires: 300;refresher=uas", ok!.Header.UnknownHeaders);
         await Eventually(() => states.Count == 1);
 
-        var hungup = new TaskCompletionSource();
-        caller.OnCallHungup += _ => hungup.TrySetResult();
-        line.HangupUnclaimedCall();
-        await hungup.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await HangUpReaches(caller, line.HangupUnclaimedCall);
         Assert.Equal([(null, true), (null, false)], states);
     }
 

@@ -29,10 +29,7 @@ public class OutboundCallTests : SessionTests
         await Task.Delay(200);
         Assert.Equal("1#", Dtmf.Keys(call.Sink.Frames));
 
-        var hungup = new TaskCompletionSource();
-        call.Agent.OnCallHungup += _ => hungup.TrySetResult();
-        agent.Hangup();
-        await hungup.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await HangUpReaches(call.Agent, agent.Hangup);
         Assert.Equal([true, false], states);
     }
 

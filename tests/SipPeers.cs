@@ -161,6 +161,25 @@ public abstract class SessionTests : IDisposable
         return (session, await state.Task.WaitAsync(TimeSpan.FromSeconds(15)));
     }
 
+    /// <summary>Places the call; the task ends with its 200, or with its failure response (null for none).</summary>
+    internal static Task<SIPResponse?> Dial(SIPUserAgent agent, SIPCallDescriptor descriptor, VoIPMediaSession media)
+    {
+        var result = new TaskCompletionSource<SIPResponse?>();
+        agent.ClientCallAnswered += (_, response) => result.TrySetResult(response);
+        agent.ClientCallFailed += (_, _, response) => result.TrySetResult(response);
+        _ = agent.Call(descriptor, media, 10);
+        return result.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>Hangs up on one side and waits for the BYE to end the call on the other.</summary>
+    internal static async Task HangUpReaches(SIPUserAgent other, Action hangup)
+    {
+        var hungup = new TaskCompletionSource();
+        other.OnCallHungup += _ => hungup.TrySetResult();
+        hangup();
+        await hungup.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
     internal static async Task Eventually(Func<bool> condition, int seconds = 10)
     {
         for (var waited = 0; !condition(); waited += 50)
