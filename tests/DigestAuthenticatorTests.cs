@@ -18,7 +18,7 @@ public class DigestAuthenticatorTests
         var auth = new ExtensionDigestAuthenticator();
         var account = new ExternalExtensionAccount { Number = "1001", Password = "password-1001" };
         var received = new ConcurrentQueue<SIPRequest>();
-        var transport = SipMessageTests.Listen(15093, received, ring: false);
+        var transport = SipListener.Listen(15093, received);
         using var phone = new UdpClient(new IPEndPoint(IPAddress.Loopback, 15094));
         using var other = new UdpClient(new IPEndPoint(IPAddress.Loopback, 15095));
         var nonce = Regex.Match(auth.CreateChallenge(SIPEndPoint.ParseSIPEndPoint("udp:127.0.0.1:15094")), "nonce=\"(\\w+)\"").Groups[1].Value;

@@ -20,6 +20,22 @@ internal sealed class CaptureSink(params AudioCodecsEnum[] only) : IAudioSink
     public Task CloseAudioSink() => Task.CompletedTask;
 }
 
+/// <summary>A bare SIP transport on 127.0.0.1 that keeps the requests it receives.</summary>
+internal static class SipListener
+{
+    public static SIPTransport Listen(int port, ConcurrentQueue<SIPRequest> received)
+    {
+        var transport = new SIPTransport();
+        transport.AddSIPChannel(new SIPUDPChannel(IPAddress.Loopback, port));
+        transport.SIPTransportRequestReceived += (_, _, request) =>
+        {
+            received.Enqueue(request);
+            return Task.CompletedTask;
+        };
+        return transport;
+    }
+}
+
 /// <summary>A test's SIP party on 127.0.0.x: an agent with a tone source and a capturing sink.</summary>
 internal sealed class Phone : IDisposable
 {
