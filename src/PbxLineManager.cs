@@ -282,7 +282,7 @@ public sealed class PbxLineManager : IDisposable
         _activeCallExtensionId = extensionId;
 
         // 200 OK応答時に入れるヘッダ。着信側のSession-Expiresがあればそれに、
-        // 無ければ300秒+refresher=uasとして発信側(UAC)にリフレッシュさせる。
+        // 無ければ300秒+refresher=uasとして着信側(このUAS)がリフレッシュする。
         var answerHeaders = BuildSessionTimerAnswerHeaders(inviteRequest);
 
         await _userAgent.Answer(serverUserAgent, mediaSession, answerHeaders);
@@ -329,7 +329,7 @@ public sealed class PbxLineManager : IDisposable
     /// <summary>
     /// 200 OKに入れるセッションタイマのヘッダを返す。
     /// 着信が示したSession-Expiresがあればそれに合わせ、なければ 300秒+refresher=uas で
-    /// 発信側(UAC)にリフレッシュを促す。
+    /// 着信側(このUAS)がリフレッシュする。
     /// </summary>
     internal static string[] BuildSessionTimerAnswerHeaders(SIPRequest inviteRequest)
     {

@@ -1,3 +1,7 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 
@@ -84,6 +88,80 @@ public class IncomingCallTests : SessionTests
         await Eventually(() => states.Count == 1);
 
         await HangUpReaches(caller, line.HangupUnclaimedCall);
+        Assert.Equal([(null, true), (null, false)], states);
+    }
+
+    /// <summary>A request in the caller's dialog, written by hand and sent from a socket of its own; the reply comes back as text.</summary>
+    private static async Task<string> InDialog(SIPResponse ok, string method, int cseq, string? sdp)
+    {
+        using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
+        var request = $"{method} sip:0312345678@127.0.0.1:15070 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{port};branch=z9hG4bK{method}{cseq}\r\n" +
+            $"From: {ok.Header.From}\r\nTo: {ok.Header.To}\r\nCall-ID: {ok.Header.CallId}\r\nCSeq: {cseq} {method}\r\nContact: <sip:127.0.0.1:{port}>\r\nx: 90;refresher=uac\r\n" +
+            (sdp is null ? "Content-Length: 0\r\n\r\n" : $"Content-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}");
+        await socket.SendAsync(Encoding.UTF8.GetBytes(request), new IPEndPoint(IPAddress.Loopback, 15070));
+        return Encoding.UTF8.GetString((await socket.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer);
+    }
+
+    [Fact]
+    public async Task ReInviteAndUpdateInTheCallGet200AndTheCallStaysUp()
+    {
+        using var peer = new LinePeer();
+        var (session, _) = await StartAsync(peer.Config());
+        var line = session.LineManager!;
+        line.AutoAnswerIncomingCalls = true;
+        var states = new List<(string?, bool)>();
+        line.OnCallStateChanged += (id, active) => states.Add((id, active));
+        var (caller, result) = CallIn(peer, "0312345678");
+        var ok = (await result.WaitAsync(TimeSpan.FromSeconds(6)))!;
+
+        // Hold: the answer mirrors sendonly, and the offered Session-Expires is echoed.
+        const string hold = "v=0\r\no=- 7 2 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 40000 RTP/AVP 0\r\na=sendonly\r\n";
+        var held = await InDialog(ok, "INVITE", 2, hold);
+        Assert.StartsWith("SIP/2.0 200", held);
+        Assert.Contains("a=recvonly", held);
+        Assert.Contains("x: 90;refresher=uac", held);
+        Assert.Contains("Require: timer", held);
+        Assert.StartsWith("SIP/2.0 488", await InDialog(ok, "INVITE", 3, hold.Replace("RTP/AVP 0", "RTP/AVP 18")));
+        Assert.Contains("m=audio", await InDialog(ok, "INVITE", 4, null));
+        Assert.EndsWith("Content-Length: 0\r\n\r\n", await InDialog(ok, "UPDATE", 5, null));
+
+        Assert.True(caller.IsCallActive);
+        await HangUpReaches(caller, line.HangupUnclaimedCall);
+        Assert.Equal([(null, true), (null, false)], states);
+    }
+
+    [Fact]
+    public async Task AsTheRefresherTheLineManagerReInvitesAndA481EndsTheCall()
+    {
+        using var peer = new LinePeer();
+        var (session, _) = await StartAsync(peer.Config());
+        var line = session.LineManager!;
+        line.AutoAnswerIncomingCalls = true;
+        var states = new List<(string?, bool)>();
+        line.OnCallStateChanged += (id, active) => states.Add((id, active));
+        // The call comes from a party of its own, so the program's in-dialog requests to the
+        // registrar's address reach this handler: the first refresh gets 200, the second 481.
+        var inDialog = new ConcurrentQueue<SIPRequest>();
+        peer.Transport.SIPTransportRequestReceived += (_, _, request) =>
+        {
+            if (request.Header.To?.ToTag is null) return Task.CompletedTask;
+            inDialog.Enqueue(request);
+            if (request.Method != SIPMethodsEnum.INVITE) return Task.CompletedTask;
+            var first = inDialog.Count(r => r.Method == SIPMethodsEnum.INVITE) == 1;
+            return peer.Transport.SendResponseAsync(SIPResponse.GetResponse(request, first ? SIPResponseStatusCodesEnum.Ok : (SIPResponseStatusCodesEnum)481, null));
+        };
+        using var phone = new Phone("127.0.0.1", 15091);
+        var ok = await Dial(phone.Agent, new SIPCallDescriptor("sip:0312345678@127.0.0.1:15070", null)
+            { From = "<sip:0399990000@hikari.test>", CustomHeaders = ["Session-Expires: 2;refresher=uas"] }, phone.Media);
+        Assert.Contains("Session-Expires: 2;refresher=uas", ok!.Header.UnknownHeaders);
+
+        await Eventually(() => inDialog.Count == 5 && states.Count == 2, 8);
+        var requests = inDialog.ToArray();
+        // The 481 is acknowledged in its transaction, then BYE ends the call.
+        Assert.Equal([SIPMethodsEnum.INVITE, SIPMethodsEnum.ACK, SIPMethodsEnum.INVITE, SIPMethodsEnum.ACK, SIPMethodsEnum.BYE], requests.Select(r => r.Method));
+        Assert.Equal(ok.Body, requests[0].Body);
+        Assert.Contains("Session-Expires: 2;refresher=uac", requests[0].Header.UnknownHeaders);
         Assert.Equal([(null, true), (null, false)], states);
     }
 

@@ -1,5 +1,6 @@
 // Part of the SIP and RTP library replacement (see README.md): a user agent for one call at a
-// time, as caller (UAC) or callee (UAS), with its media session (RFC 3261 sections 13 to 15).
+// time, as caller (UAC) or callee (UAS), with its media session (RFC 3261 sections 13 to 15) and
+// its session timer (RFC 4028).
 using SIPSorcery.Media;
 using SIPSorcery.SIP;
 
@@ -14,6 +15,10 @@ public sealed class SIPUserAgent
     private Action<SIPUserAgent, SIPRequest>? _onIncomingCall;
     private SIPDialogue? _dialogue;
     private VoIPMediaSession? _media;
+    private SIPContactHeader? _contact;
+    private string? _localSdp;
+    private (string User, string Password)? _credentials;
+    private CancellationTokenSource? _refreshes;
     private ClientTransaction? _pendingInvite;
     private bool _cancelRequested;
 
@@ -86,7 +91,8 @@ public sealed class SIPUserAgent
             _transport.RemoveDialog(dialogue.CallId, _dialogHandler);
             return Task.FromResult(false);
         }
-        StartCall(dialogue, media);
+        _credentials = null;
+        StartCall(dialogue, media, ok, "uas", ok.Header.Contact[0], ok.Body);
         return Task.FromResult(true);
     }
 
@@ -108,6 +114,8 @@ public sealed class SIPUserAgent
         var to = NameAddr.Parse($"<{uri}>");
         var callId = SIPMessage.NewCallId();
         var destination = _outboundProxy ?? uri.ToSIPEndPoint();
+        var user = descriptor.AuthUsername ?? descriptor.Username ?? "";
+        var password = descriptor.Password ?? "";
         _transport.AddDialog(callId, _dialogHandler);
         try
         {
@@ -135,7 +143,7 @@ public sealed class SIPUserAgent
                 }
                 if (credentials is null && !_cancelRequested && final.Challenge is { } challenge)
                 {
-                    credentials = challenge.Answer(descriptor.AuthUsername ?? descriptor.Username ?? "", descriptor.Password ?? "", SIPMethodsEnum.INVITE, uri.ToString(), 1, SIPMessage.NewTag());
+                    credentials = challenge.Answer(user, password, SIPMethodsEnum.INVITE, uri.ToString(), 1, SIPMessage.NewTag());
                     continue;
                 }
                 if (final.StatusCode >= 300) return Fail($"{final.StatusCode} {final.ReasonPhrase}", final);
@@ -148,7 +156,8 @@ public sealed class SIPUserAgent
                     _transport.SendTransaction(destination, dialogue.CreateRequest(SIPMethodsEnum.BYE, _transport));
                     return Fail(_cancelRequested ? "Cancelled." : "The answer has no usable audio format.", final);
                 }
-                StartCall(dialogue, media);
+                _credentials = (user, password);
+                StartCall(dialogue, media, final, "uac", invite.Header.Contact[0], invite.Body);
                 ClientCallAnswered?.Invoke(this, final);
                 return true;
             }
@@ -192,30 +201,147 @@ public sealed class SIPUserAgent
     private void SendCancel(ClientTransaction invite) =>
         _transport.SendTransaction(invite.Destination, invite.InTransaction(SIPMethodsEnum.CANCEL, invite.Request.Header.To!.Value));
 
-    private void StartCall(SIPDialogue dialogue, VoIPMediaSession media)
+    /// <param name="established">The 2xx that set up the call: the one received as caller, or the one sent as callee.</param>
+    /// <param name="role">This side's role in the first INVITE, uac or uas.</param>
+    /// <param name="contact">This side's Contact in the call.</param>
+    /// <param name="localSdp">This side's description as it went out.</param>
+    private void StartCall(SIPDialogue dialogue, VoIPMediaSession media, SIPResponse established, string role, SIPContactHeader contact, string? localSdp)
     {
+        var interval = RefreshInterval(established.Header, role);
+        var refreshes = interval is null ? null : new CancellationTokenSource();
         lock (_gate)
         {
             _dialogue = dialogue;
             _media = media;
+            _refreshes = refreshes;
+            _contact = contact;
+            _localSdp = localSdp;
             IsCalling = false;
             IsRinging = false;
             IsCallActive = true;
         }
         media.DtmfReceived += RaiseDtmf;
         media.Start();
+        if (interval is { } seconds) _ = RefreshAsync(dialogue, media, seconds, refreshes!.Token);
+    }
+
+    /// <summary>The Session-Expires line of a message, in full or compact ("x:") form; null without one.</summary>
+    private static string? SessionExpires(SIPHeader header) => header.UnknownHeaders.FirstOrDefault(line =>
+        line.Split(':')[0].Trim() is var name && (name.Equals("Session-Expires", StringComparison.OrdinalIgnoreCase) || name.Equals("x", StringComparison.OrdinalIgnoreCase)));
+
+    /// <summary>The session interval in seconds when the refresher it names is the given role; null otherwise.</summary>
+    private static int? RefreshInterval(SIPHeader header, string role)
+    {
+        if (SessionExpires(header) is not { } line) return null;
+        var value = line[(line.IndexOf(':') + 1)..];
+        var semi = value.IndexOf(';');
+        var refresher = SIPParameters.Parse(semi < 0 ? "" : value[semi..]).Get("refresher");
+        return int.TryParse(semi < 0 ? value : value[..semi], out var seconds) && seconds > 0
+            && role.Equals(refresher, StringComparison.OrdinalIgnoreCase) ? seconds : null;
+    }
+
+    /// <summary>As the refresher, a re-INVITE every half interval until the call ends; a failed refresh hangs up.</summary>
+    private async Task RefreshAsync(SIPDialogue dialogue, VoIPMediaSession media, int seconds, CancellationToken stop)
+    {
+        try
+        {
+            while (true)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(seconds / 2.0), stop);
+                if (!await Refresh(dialogue, media, seconds) && !stop.IsCancellationRequested)
+                {
+                    Hangup();
+                    return;
+                }
+            }
+        }
+        catch (Exception)
+        {
+            // The call ended, or its transport closed, while a refresh waited.
+        }
+    }
+
+    /// <summary>
+    /// One re-INVITE with this side's last description; a 401/407 is answered once with the call's
+    /// credentials. False on 408, 481 or no answer (RFC 3261 14.1), which end the call.
+    /// </summary>
+    private async Task<bool> Refresh(SIPDialogue dialogue, VoIPMediaSession media, int seconds)
+    {
+        SIPAuthenticationHeader? credentials = null;
+        while (true)
+        {
+            var invite = dialogue.CreateRequest(SIPMethodsEnum.INVITE, _transport);
+            invite.Header.Contact = [_contact!.CopyOf()];
+            invite.Header.Supported = "timer";
+            invite.Header.Add($"Session-Expires: {seconds};refresher=uac");
+            invite.Header.ContentType = "application/sdp";
+            invite.Body = _localSdp;
+            if (credentials is not null) invite.Header.AuthenticationHeaders = [credentials];
+            var final = await _transport.SendTransaction(dialogue.Destination, invite).WaitFinalAsync(ClientTransaction.Timeout);
+            if (final is null || final.StatusCode is 408 or 481) return false;
+            if (credentials is null && _credentials is { } call && final.Challenge is { } challenge)
+            {
+                credentials = challenge.Answer(call.User, call.Password, SIPMethodsEnum.INVITE, invite.URI.ToString(), 1, SIPMessage.NewTag());
+                continue;
+            }
+            if (final.StatusCode < 300)
+            {
+                _transport.SendRequest(dialogue.Destination, dialogue.CreateRequest(SIPMethodsEnum.ACK, _transport, nextCSeq: false));
+                media.ApplyRemote(final.Body);
+            }
+            return true;
+        }
     }
 
     private void RaiseDtmf(byte tone, int duration) => OnDtmfTone?.Invoke(tone, duration);
 
-    /// <summary>The ACK and a BYE of this agent's call; other requests are not this agent's.</summary>
+    /// <summary>The ACK, a re-INVITE or UPDATE and a BYE of this agent's call; other requests are not this agent's.</summary>
     private bool OnDialogRequest(SIPRequest request)
     {
-        if (request.Method == SIPMethodsEnum.ACK) return true;
+        if (request.Method == SIPMethodsEnum.ACK)
+        {
+            // The answer to the description that a 200 to a re-INVITE without SDP offered.
+            if (request.Body is not null) _media?.ApplyRemote(request.Body);
+            return true;
+        }
+        if (request.Method is SIPMethodsEnum.INVITE or SIPMethodsEnum.UPDATE && IsCallActive && _media is { } media)
+        {
+            AnswerInDialog(request, media);
+            return true;
+        }
         if (request.Method != SIPMethodsEnum.BYE) return false;
         _ = _transport.SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null));
         EndCall();
         return true;
+    }
+
+    /// <summary>
+    /// 200 with the answer to an offer, with this side's description to a re-INVITE without one, or
+    /// with no body to an UPDATE without one; 488 when the offer shares no format, and the call
+    /// stays as it was. A Session-Expires is echoed, as a timer-supporting UAS does (RFC 4028 9).
+    /// </summary>
+    private void AnswerInDialog(SIPRequest request, VoIPMediaSession media)
+    {
+        var body = request.Body is not null ? media.CreateAnswer(request.Body) : request.Method == SIPMethodsEnum.INVITE ? _localSdp : null;
+        if (request.Body is not null && body is null)
+        {
+            _ = _transport.SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.NotAcceptableHere, null));
+            return;
+        }
+        var ok = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null);
+        ok.Header.Contact = [_contact!.CopyOf()];
+        if (SessionExpires(request.Header) is { } sessionExpires)
+        {
+            ok.Header.UnknownHeaders.Add(sessionExpires);
+            ok.Header.Require = "timer";
+        }
+        if (body is not null)
+        {
+            ok.Header.ContentType = "application/sdp";
+            ok.Body = body;
+        }
+        _ = _transport.SendResponseAsync(ok);
+        if (ok.Body is not null) _localSdp = ok.Body;
     }
 
     /// <summary>Sends BYE for the call that is up.</summary>
@@ -237,6 +363,8 @@ public sealed class SIPUserAgent
             if (!IsCallActive || dialogue is null) return;
             IsCallActive = false;
             _dialogue = null;
+            _refreshes?.Cancel();
+            _refreshes = null;
         }
         if (_media is { } media) media.DtmfReceived -= RaiseDtmf;
         _transport.RemoveDialog(dialogue.CallId, _dialogHandler);

@@ -34,6 +34,10 @@ public sealed class VoIPMediaSession
     private AudioFormat? _format;
     private int? _telephoneEvent = TelephoneEventPayloadType;
     private IPEndPoint? _remote;
+    private bool _remoteReceives = true;
+    private string _answerDirection = "sendrecv";
+    private int _version = 1;
+    private string? _described;
     private uint? _lastEventTimestamp;
     private bool _started;
     private bool _closed;
@@ -77,13 +81,25 @@ public sealed class VoIPMediaSession
 
     private int LocalPort => ((IPEndPoint)_socket.LocalEndPoint!).Port;
 
-    internal string CreateOffer() => SdpDescription.Write(_address, _sessionId, LocalPort, _formats, TelephoneEventPayloadType);
+    internal string CreateOffer() => Describe(_formats, TelephoneEventPayloadType, "sendrecv");
 
     /// <summary>Takes the first offered format this session has; null when there is none.</summary>
     internal string? CreateAnswer(string? offer)
     {
         if (!ApplyRemote(offer)) return null;
-        return SdpDescription.Write(_address, _sessionId, LocalPort, [_format!.Value], _telephoneEvent);
+        return Describe([_format!.Value], _telephoneEvent, _answerDirection);
+    }
+
+    /// <summary>This side's description; one that differs from the last takes the next version (RFC 3264 8).</summary>
+    private string Describe(IEnumerable<AudioFormat> formats, int? telephoneEvent, string direction)
+    {
+        lock (_gate)
+        {
+            var sdp = SdpDescription.Write(_address, _sessionId, _version, LocalPort, formats, telephoneEvent, direction);
+            if (_described is not null && sdp != _described)
+                sdp = SdpDescription.Write(_address, _sessionId, ++_version, LocalPort, formats, telephoneEvent, direction);
+            return _described = sdp;
+        }
     }
 
     /// <summary>Takes the other party's (offer or answer) first format that this session has, and where it wants its RTP.</summary>
@@ -94,13 +110,25 @@ public sealed class VoIPMediaSession
         foreach (var (payloadType, name) in remote.Payloads)
         {
             if (_formats.FirstOrDefault(f => f.Codec.ToString().Equals(name, StringComparison.OrdinalIgnoreCase)) is not { ClockRate: > 0 } format) continue;
+            var next = new AudioFormat(format.Codec, payloadType, format.ClockRate, 1);
+            bool changed;
             lock (_gate)
             {
-                _format = new AudioFormat(format.Codec, payloadType, format.ClockRate, 1);
+                changed = _started && (_format?.Codec != next.Codec || _format?.FormatID != next.FormatID);
+                _format = next;
                 _remote = remote.AudioEndPoint;
                 _telephoneEvent = remote.Payloads
                     .Where(p => p.Name.Equals("telephone-event", StringComparison.OrdinalIgnoreCase))
                     .Select(p => (int?)p.PayloadType).FirstOrDefault();
+                // A party on hold (sendonly, inactive, or the older c=0.0.0.0) takes no RTP; the answer mirrors its direction (RFC 3264 6.1).
+                _remoteReceives = remote.Direction is "sendrecv" or "recvonly" && !remote.AudioEndPoint.Address.Equals(IPAddress.Any);
+                _answerDirection = remote.Direction switch { "sendonly" => "recvonly", "recvonly" => "sendonly", var same => same };
+            }
+            // A new format in a call that is up (a re-INVITE or UPDATE) goes to the source and sink at once.
+            if (changed)
+            {
+                _source?.SetAudioSourceFormat(next);
+                _sink?.SetAudioSinkFormat(next);
             }
             return true;
         }
@@ -128,14 +156,14 @@ public sealed class VoIPMediaSession
             _sink.SetAudioSinkFormat(format);
             _ = _sink.StartAudioSink();
         }
-        _ = UdpReceiveLoop.RunAsync(_socket, (data, length, _) => OnRtp(format, data, length));
+        _ = UdpReceiveLoop.RunAsync(_socket, (data, length, _) => OnRtp(data, length));
     }
 
     private void SendAudio(uint durationRtpUnits, byte[] sample)
     {
         lock (_gate)
         {
-            if (_closed || _remote is null || _format is null) return;
+            if (_closed || _remote is null || _format is null || !_remoteReceives) return;
             Send(RtpPacket.Write(_format.Value.FormatID, false, _sequence++, _timestamp, _ssrc, sample));
             _timestamp += durationRtpUnits;
         }
@@ -166,7 +194,7 @@ public sealed class VoIPMediaSession
         byte[] payload = [tone, (byte)((end ? 0x80 : 0) | 10), (byte)(duration >> 8), (byte)duration];
         lock (_gate)
         {
-            if (!_closed && _remote is not null) Send(RtpPacket.Write(payloadType, marker, _sequence++, timestamp, _ssrc, payload));
+            if (!_closed && _remote is not null && _remoteReceives) Send(RtpPacket.Write(payloadType, marker, _sequence++, timestamp, _ssrc, payload));
         }
     }
 
@@ -182,9 +210,11 @@ public sealed class VoIPMediaSession
         }
     }
 
-    private void OnRtp(AudioFormat format, byte[] data, int length)
+    private void OnRtp(byte[] data, int length)
     {
         if (RtpPacket.Parse(data, length) is not { } packet) return;
+        AudioFormat format;
+        lock (_gate) format = _format!.Value;
         try
         {
             if (packet.PayloadType == _telephoneEvent) OnTelephoneEvent(packet);

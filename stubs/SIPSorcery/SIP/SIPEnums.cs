@@ -9,6 +9,7 @@ public enum SIPMethodsEnum
     ACK,
     BYE,
     CANCEL,
+    UPDATE,
 }
 
 /// <summary>Values are the SIP status codes; a received code missing here keeps its number.</summary>
