@@ -357,15 +357,17 @@ public sealed class SIPUserAgent
     private void EndCall()
     {
         SIPDialogue? dialogue;
+        CancellationTokenSource? refreshes;
         lock (_gate)
         {
             dialogue = _dialogue;
             if (!IsCallActive || dialogue is null) return;
             IsCallActive = false;
             _dialogue = null;
-            _refreshes?.Cancel();
+            refreshes = _refreshes;
             _refreshes = null;
         }
+        refreshes?.Cancel();
         if (_media is { } media) media.DtmfReceived -= RaiseDtmf;
         _transport.RemoveDialog(dialogue.CallId, _dialogHandler);
         OnCallHungup?.Invoke(dialogue);
