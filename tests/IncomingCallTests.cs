@@ -17,6 +17,17 @@ public class IncomingCallTests : SessionTests
         return (caller, Dial(caller, descriptor, Phone.NewMedia("127.0.0.1", new CaptureSink())));
     }
 
+    /// <summary>Starts the session with auto-answer; the list keeps the line manager's call states.</summary>
+    private async Task<(PbxLineManager Line, List<(string?, bool)> States)> StartAutoAnswerAsync(LinePeer peer)
+    {
+        var (session, _) = await StartAsync(peer.Config());
+        var line = session.LineManager!;
+        line.AutoAnswerIncomingCalls = true;
+        var states = new List<(string?, bool)>();
+        line.OnCallStateChanged += (id, active) => states.Add((id, active));
+        return (line, states);
+    }
+
     [Fact]
     public async Task OfferedCallIsClaimedOnceAnsweredAndHungUp()
     {
@@ -76,11 +87,7 @@ public class IncomingCallTests : SessionTests
     public async Task AutoAnswerAfterTheRingAndHangupUnclaimed()
     {
         using var peer = new LinePeer();
-        var (session, _) = await StartAsync(peer.Config());
-        var line = session.LineManager!;
-        line.AutoAnswerIncomingCalls = true;
-        var states = new List<(string?, bool)>();
-        line.OnCallStateChanged += (id, active) => states.Add((id, active));
+        var (line, states) = await StartAutoAnswerAsync(peer);
 
         var (caller, result) = CallIn(peer, "0312345678");
         var ok = await result.WaitAsync(TimeSpan.FromSeconds(6));
@@ -107,11 +114,7 @@ public class IncomingCallTests : SessionTests
     public async Task ReInviteAndUpdateInTheCallGet200AndTheCallStaysUp()
     {
         using var peer = new LinePeer();
-        var (session, _) = await StartAsync(peer.Config());
-        var line = session.LineManager!;
-        line.AutoAnswerIncomingCalls = true;
-        var states = new List<(string?, bool)>();
-        line.OnCallStateChanged += (id, active) => states.Add((id, active));
+        var (line, states) = await StartAutoAnswerAsync(peer);
         var (caller, result) = CallIn(peer, "0312345678");
         var ok = (await result.WaitAsync(TimeSpan.FromSeconds(6)))!;
 
@@ -135,11 +138,7 @@ public class IncomingCallTests : SessionTests
     public async Task AsTheRefresherTheLineManagerReInvitesAndA481EndsTheCall()
     {
         using var peer = new LinePeer();
-        var (session, _) = await StartAsync(peer.Config());
-        var line = session.LineManager!;
-        line.AutoAnswerIncomingCalls = true;
-        var states = new List<(string?, bool)>();
-        line.OnCallStateChanged += (id, active) => states.Add((id, active));
+        var (line, states) = await StartAutoAnswerAsync(peer);
         // The call comes from a party of its own, so the program's in-dialog requests to the
         // registrar's address reach this handler: the first refresh gets 200, the second 481.
         var inDialog = new ConcurrentQueue<SIPRequest>();
