@@ -34,8 +34,7 @@ public sealed class VoIPMediaSession
     private AudioFormat? _format;
     private int? _telephoneEvent = TelephoneEventPayloadType;
     private IPEndPoint? _remote;
-    private bool _remoteReceives = true;
-    private string _answerDirection = "sendrecv";
+    private string _remoteDirection = "sendrecv";
     private int _version = 1;
     private string? _described;
     private uint? _lastEventTimestamp;
@@ -87,8 +86,12 @@ public sealed class VoIPMediaSession
     internal string? CreateAnswer(string? offer)
     {
         if (!ApplyRemote(offer)) return null;
-        return Describe([_format!.Value], _telephoneEvent, _answerDirection);
+        // The answer mirrors the offer's direction (RFC 3264 6.1).
+        return Describe([_format!.Value], _telephoneEvent, _remoteDirection switch { "sendonly" => "recvonly", "recvonly" => "sendonly", var same => same });
     }
+
+    /// <summary>A party on hold (sendonly, inactive, or the older c=0.0.0.0) takes no RTP.</summary>
+    private bool RemoteReceives => _remoteDirection is "sendrecv" or "recvonly" && !_remote!.Address.Equals(IPAddress.Any);
 
     /// <summary>This side's description; one that differs from the last takes the next version (RFC 3264 8).</summary>
     private string Describe(IEnumerable<AudioFormat> formats, int? telephoneEvent, string direction)
@@ -120,9 +123,7 @@ public sealed class VoIPMediaSession
                 _telephoneEvent = remote.Payloads
                     .Where(p => p.Name.Equals("telephone-event", StringComparison.OrdinalIgnoreCase))
                     .Select(p => (int?)p.PayloadType).FirstOrDefault();
-                // A party on hold (sendonly, inactive, or the older c=0.0.0.0) takes no RTP; the answer mirrors its direction (RFC 3264 6.1).
-                _remoteReceives = remote.Direction is "sendrecv" or "recvonly" && !remote.AudioEndPoint.Address.Equals(IPAddress.Any);
-                _answerDirection = remote.Direction switch { "sendonly" => "recvonly", "recvonly" => "sendonly", var same => same };
+                _remoteDirection = remote.Direction;
             }
             // A new format in a call that is up (a re-INVITE or UPDATE) goes to the source and sink at once.
             if (changed)
@@ -163,7 +164,7 @@ public sealed class VoIPMediaSession
     {
         lock (_gate)
         {
-            if (_closed || _remote is null || _format is null || !_remoteReceives) return;
+            if (_closed || _remote is null || _format is null || !RemoteReceives) return;
             Send(RtpPacket.Write(_format.Value.FormatID, false, _sequence++, _timestamp, _ssrc, sample));
             _timestamp += durationRtpUnits;
         }
@@ -194,7 +195,7 @@ public sealed class VoIPMediaSession
         byte[] payload = [tone, (byte)((end ? 0x80 : 0) | 10), (byte)(duration >> 8), (byte)duration];
         lock (_gate)
         {
-            if (!_closed && _remote is not null && _remoteReceives) Send(RtpPacket.Write(payloadType, marker, _sequence++, timestamp, _ssrc, payload));
+            if (!_closed && _remote is not null && RemoteReceives) Send(RtpPacket.Write(payloadType, marker, _sequence++, timestamp, _ssrc, payload));
         }
     }
 
