@@ -117,7 +117,10 @@ public sealed class DtmfInjectingAudioSource : IAudioSource
                 Array.Copy(mono, offset, chunk, 0, count);
 
                 byte[] encoded = _encoder.EncodeAudio(chunk, _format);
-                EmitEncoded((uint)encoded.Length, encoded);
+                // The duration comes from the sample count, since a compressed codec emits fewer
+                // bytes than samples.
+                int rtpClockRate = _format.RtpClockRate > 0 ? _format.RtpClockRate : clockRate;
+                EmitEncoded((uint)(count * rtpClockRate / clockRate), encoded);
 
                 await Task.Delay(chunkMilliseconds);
                 offset += samplesPerChunk;

@@ -171,10 +171,13 @@ public sealed class ExtensionCallAgent : IDisposable
             // The third argument is the ring timeout in seconds.
             var isCallSetup = await _userAgent.Call(callDescriptor, _mediaSession, 30);
             OnLog?.Invoke(isCallSetup ? "[発信] 通話を開始しました。" : "[発信] 通話を確立できませんでした。");
+            // A call that was not set up frees its RTP port; the next attempt builds a new session.
+            if (!isCallSetup) _mediaSession?.Close("call failed");
             return isCallSetup;
         }
         catch (Exception ex)
         {
+            _mediaSession?.Close("call failed");
             OnLog?.Invoke($"[発信] 発信処理中にエラーが発生しました({ex.GetType().Name}: {ex.Message})。");
             return false;
         }
@@ -194,6 +197,10 @@ public sealed class ExtensionCallAgent : IDisposable
 
         foreach (var key in digits)
         {
+            // The far end can hang up between keys, and the hangup handler then drops the source.
+            if (_dtmfAudioSource is not { } dtmfAudioSource)
+                break;
+
             // The generated samples are only a validity check; a null result means the key has no
             // tone, and nothing is sent for it.
             if (DtmfTonePlayer.GenerateToneSamples(key, 8000, DtmfToneDuration) == null)
@@ -204,7 +211,7 @@ public sealed class ExtensionCallAgent : IDisposable
 
             OnLog?.Invoke($"[DTMF] '{key}' をインバンド(音声帯域内)で送信します。");
             _dtmfTonePlayer.PlayTone(key, DtmfToneDuration);
-            await _dtmfAudioSource.InjectToneAsync(key, DtmfToneDuration, 20);
+            await dtmfAudioSource.InjectToneAsync(key, DtmfToneDuration, 20);
             // Leaves a gap after each 120 ms tone so two equal keys in a row stay two separate
             // tones.
             await Task.Delay(150);

@@ -25,7 +25,7 @@ public sealed class ExtensionDigestAuthenticator
         {
             Purge();
             if (_nonces.Count >= MaxTrackedNonces)
-                _nonces.Remove(_nonces.Keys.First());
+                _nonces.Remove(_nonces.MinBy(p => p.Value.Expires).Key);
             var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
             _nonces.Add(nonce, new Challenge(source.ToString(), DateTimeOffset.UtcNow.AddMinutes(2), new()));
             return $"Digest realm=\"{Realm}\", nonce=\"{nonce}\", algorithm=MD5, qop=\"auth\"";

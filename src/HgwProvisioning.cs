@@ -127,9 +127,10 @@ public static class HgwProvisioningClient
 
     private static UdpClient? CreateClientBoundToPort68(IPAddress localAddress, Action<string>? onLog)
     {
+        Socket? socket = null;
         try
         {
-            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             // Disables SIO_UDP_CONNRESET. If that fails it is only logged, and the ConnectionReset
             // catch in ReceiveMatchingAsync still applies.
@@ -141,6 +142,7 @@ public static class HgwProvisioningClient
         }
         catch (SocketException ex)
         {
+            socket?.Dispose();
             onLog?.Invoke($"[回線情報] ポート68へのバインドに失敗しました({ex.SocketErrorCode})。" +
                 "Windows標準のDHCPクライアントサービスがこのポートを排他的に使用しているため、この方式では応答を受信できません。");
             return null;

@@ -368,9 +368,11 @@ public partial class MainWindow : Window
 
     private void ApplyStoppedUiState()
     {
-        // Clearing the provisioning info lets the next registration start a new fetch.
+        // Clearing the provisioning info and the fetch flag lets the next registration start a new
+        // fetch.
         _lastRegisteredInfo = null;
         _lastProvisioningInfo = null;
+        _provisioningFetchInProgress = false;
         RegistrationStatusText.Text = "未登録";
         SetRegistrationStatusState(StatusState.Idle);
         LineInfoText.Text = "未登録";
@@ -486,7 +488,8 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task FetchProvisioningInfoAsync()
     {
-        if (_session.RegistrationClient is null)
+        var client = _session.RegistrationClient;
+        if (client is null)
         {
             return;
         }
@@ -496,7 +499,12 @@ public partial class MainWindow : Window
 
         try
         {
-            var info = await HgwProvisioningClient.FetchAsync(_session.RegistrationClient.LocalAddress, message => AppendLog("[主装置] " + message), TimeSpan.FromSeconds(5), null);
+            var info = await HgwProvisioningClient.FetchAsync(client.LocalAddress, message => AppendLog("[主装置] " + message), TimeSpan.FromSeconds(5), null);
+            // A fetch that outlived its session (stopped, or stopped and started again) shows nothing.
+            if (_session.RegistrationClient != client)
+            {
+                return;
+            }
 
             _lastProvisioningInfo = info;
             RenderLineInfo();
@@ -518,7 +526,11 @@ public partial class MainWindow : Window
         }
         finally
         {
-            _provisioningFetchInProgress = false;
+            // A new session's fetch keeps its own flag.
+            if (_session.RegistrationClient == client)
+            {
+                _provisioningFetchInProgress = false;
+            }
         }
     }
 
@@ -670,9 +682,9 @@ public partial class MainWindow : Window
                 DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"),
                 summary,
                 destinationFileName);
-            // The name has minute resolution, so two records in the same minute get the same name
-            // and WriteAllText replaces the earlier one.
-            var envelopeFileName = $"HikariDenwaPbx_{DateTime.Now:yyyyMMdd_HHmm}.json";
+            // The name has second resolution, as the report's own name, so two records made in the
+            // same minute keep separate files.
+            var envelopeFileName = $"HikariDenwaPbx_{DateTime.Now:yyyyMMdd_HHmmss}.json";
             var envelopeJson = JsonSerializer.Serialize(envelope, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(Path.Combine(reportDirectory, envelopeFileName), envelopeJson);
 

@@ -113,7 +113,8 @@ public sealed class PannedAudioSink : IAudioSink
             stereo[offset + 3] = (byte)((right >> 8) & 0xff);
         }
 
-        _waveProvider!.AddSamples(stereo, 0, stereo.Length);
+        // Read once: CloseAudioSink on another thread can null it after the check above.
+        _waveProvider?.AddSamples(stereo, 0, stereo.Length);
     }
 
     public Task StartAudioSink()

@@ -119,10 +119,10 @@ public sealed class PbxLineManager : IDisposable
             return;
         }
 
-        // 応答可能な着信は最大1つ。
-        if (_pendingCall != null || _isAutoAnswering)
+        // 応答可能な着信は最大1つ。通話中の着信も話中とする。
+        if (_pendingCall != null || _isAutoAnswering || _userAgent.IsCallActive)
         {
-            OnLog?.Invoke("[着信] 既に応答待ち/応答処理中の着信があるため、この着信を拒否します。");
+            OnLog?.Invoke("[着信] 既に応答待ち/応答処理中/通話中の着信があるため、この着信を拒否します。");
             var uasReject = _userAgent.AcceptCall(inviteRequest);
             uasReject.Reject(SIPResponseStatusCodesEnum.BusyHere, null);
             return;
@@ -239,9 +239,11 @@ public sealed class PbxLineManager : IDisposable
     {
         lock (_claimGate)
         {
-            if (_pendingCall is null || _pendingCall.ClaimedByExtensionId is not null)
+            // Read once: the cancel handler clears the field without this lock.
+            var pending = _pendingCall;
+            if (pending is null || pending.ClaimedByExtensionId is not null)
                 return false;
-            _pendingCall.ClaimedByExtensionId = extensionId;
+            pending.ClaimedByExtensionId = extensionId;
             return true;
         }
     }
@@ -285,7 +287,16 @@ public sealed class PbxLineManager : IDisposable
         // 無ければ300秒+refresher=uasとして着信側(このUAS)がリフレッシュする。
         var answerHeaders = BuildSessionTimerAnswerHeaders(inviteRequest);
 
-        await _userAgent.Answer(serverUserAgent, mediaSession, answerHeaders);
+        if (!await _userAgent.Answer(serverUserAgent, mediaSession, answerHeaders))
+        {
+            OnLog?.Invoke("[着信] 応答できなかったため、この着信を拒否します。");
+            _mediaSession = null;
+            _audioSink = null;
+            _activeCallExtensionId = null;
+            mediaSession.Close("answer failed");
+            serverUserAgent.Reject(SIPResponseStatusCodesEnum.NotAcceptableHere, null);
+            return;
+        }
         OnLog?.Invoke($"[着信] {extensionId ?? "未claim"}が応答し、通話を開始しました。");
         OnCallStateChanged?.Invoke(extensionId, true);
     }

@@ -31,6 +31,14 @@ public class OutboundCallTests : SessionTests
 
         await HangUpReaches(call.Agent, agent.Hangup);
         Assert.Equal([true, false], states);
+
+        // The line hangs up while a string of keys is being sent: the send ends with the call.
+        Assert.True(await agent.PlaceCallAsync("0311112222"));
+        var sending = agent.SendDtmfDigitsAsync("123456789");
+        await Task.Delay(300);
+        peer.Calls.Last().Agent.Hangup();
+        await sending.WaitAsync(TimeSpan.FromSeconds(5));
+        await Eventually(() => states.Count == 4);
     }
 
     [Fact]
@@ -47,6 +55,11 @@ public class OutboundCallTests : SessionTests
         agent.Hangup();
         Assert.Equal(SIPMethodsEnum.CANCEL, (await cancelled.Task.WaitAsync(TimeSpan.FromSeconds(5))).Method);
         Assert.False(await placing);
+
+        // Each failed attempt frees its RTP port: more attempts than the range has ports still reach the line.
+        peer.AcceptedCalls = 0;
+        for (var i = 0; i < 5; i++) Assert.False(await agent.PlaceCallAsync("0311112222"));
+        Assert.Equal(6, peer.Invites.Count);
     }
 }
 
