@@ -66,19 +66,19 @@ public sealed class ExtensionDigestAuthenticator
 
             // Expected digest response for qop=auth. The nonce count goes in as 8 hex digits, so 1
             // becomes 00000001.
-            var ha1 = Hash($"{Hash($"{account.Number}:{Realm}:{account.Password}")}:{digest.Nonce}:{digest.NonceCount:x8}:{digest.Cnonce}:auth:{Hash($"{request.Method}:{digest.URI}")}");
+            var expectedResponse = Hash($"{Hash($"{account.Number}:{Realm}:{account.Password}")}:{digest.Nonce}:{digest.NonceCount:x8}:{digest.Cnonce}:auth:{Hash($"{request.Method}:{digest.URI}")}");
             // The client response is lowercased so uppercase hex still matches, and the comparison
             // takes the same time whether or not it matches.
-            if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(ha1), Encoding.ASCII.GetBytes(digest.Response!.ToLowerInvariant())))
+            if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(expectedResponse), Encoding.ASCII.GetBytes(digest.Response!.ToLowerInvariant())))
                 return false;
 
             // ユーザーとcnonceごとに、ナンスカウントの巻き戻しと同じカウントでの別要求を拒否する。
             var userAndClientNonce = account.Number + ":" + digest.Cnonce;
             // The same nonce count passes again only for a byte-identical request, such as a
             // retransmission.
-            var requestFrame = Hash(request.ToString());
+            var requestHash = Hash(request.ToString());
             if (challenge.Uses.TryGetValue(userAndClientNonce, out var previous) &&
-                (digest.NonceCount < previous.Count || (digest.NonceCount == previous.Count && requestFrame != previous.RequestHash)))
+                (digest.NonceCount < previous.Count || (digest.NonceCount == previous.Count && requestHash != previous.RequestHash)))
             {
                 return false;
             }
@@ -87,7 +87,7 @@ public sealed class ExtensionDigestAuthenticator
             if (!challenge.Uses.ContainsKey(userAndClientNonce) && challenge.Uses.Count >= 64)
                 return false;
 
-            challenge.Uses[userAndClientNonce] = (digest.NonceCount, requestFrame);
+            challenge.Uses[userAndClientNonce] = (digest.NonceCount, requestHash);
         }
 
         return true;

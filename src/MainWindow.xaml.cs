@@ -557,7 +557,7 @@ public partial class MainWindow : Window
         }
 
         // Use the SIP domain when one is configured, otherwise the registrar host.
-        var dialRealm = string.IsNullOrWhiteSpace(_config.SipDomain) ? _config.SipRegistrarHost : _config.SipDomain!;
+        var dialDomain = string.IsNullOrWhiteSpace(_config.SipDomain) ? _config.SipRegistrarHost : _config.SipDomain!;
         var endpoint = SIPSorcery.SIP.SIPEndPoint.ParseSIPEndPoint($"udp:{_config.SipRegistrarHost}:{_config.SipRegistrarPort}");
         // 発信元には、登録で確かめた契約電話番号を使う。
         var contractedNumber = client.ResolvedContractedNumber;
@@ -581,7 +581,7 @@ public partial class MainWindow : Window
 
         try
         {
-            await tester.RunAsync(client.Transport, endpoint, client.LocalAddress, dialRealm, _config.SipUsername, _config.SipPassword,
+            await tester.RunAsync(client.Transport, endpoint, client.LocalAddress, dialDomain, _config.SipUsername, _config.SipPassword,
                 contractedNumber, targetNumber, TimeSpan.FromSeconds(holdSeconds), _capacityTestCts.Token);
         }
         catch (Exception ex)
