@@ -37,8 +37,8 @@ public sealed class ExtensionAudioBridge : IAudioSource, IAudioSink
     public event SourceErrorDelegate? OnAudioSourceError;
     public event SourceErrorDelegate? OnAudioSinkError;
 
-    public System.Collections.Generic.List<AudioFormat> GetAudioSourceFormats() => [Format];
-    public System.Collections.Generic.List<AudioFormat> GetAudioSinkFormats() => [Format];
+    public List<AudioFormat> GetAudioSourceFormats() => [Format];
+    public List<AudioFormat> GetAudioSinkFormats() => [Format];
     public void SetAudioSourceFormat(AudioFormat format) { }
     public void SetAudioSinkFormat(AudioFormat format) { }
     public void RestrictFormats(Func<AudioFormat, bool> filter) { }
@@ -128,7 +128,7 @@ public sealed class ExtensionAudioBridge : IAudioSource, IAudioSink
                 // runs past the end.
                 short[] samples = DtmfTonePlayer.GenerateToneSamples(
                     Events[tone], Format.ClockRate, TimeSpan.FromMilliseconds(120))!;
-                var encoder = new SIPSorcery.Media.AudioEncoder();
+                var encoder = new AudioEncoder();
                 const int sampleCount = 160;
                 for (int offset = 0; offset < samples.Length; offset += sampleCount)
                 {

@@ -1,7 +1,9 @@
 using System.Linq;
+using System.Net;
 using SIPSorcery.Media;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
+using SIPSorcery.Sys;
 using SIPSorceryMedia.Abstractions;
 using SIPSorceryMedia.Windows;
 
@@ -14,14 +16,14 @@ public sealed class ExtensionCallAgent : IDisposable
 {
     private static readonly TimeSpan DtmfToneDuration = TimeSpan.FromMilliseconds(120);
 
-    private readonly SIPSorcery.SIP.App.SIPUserAgent _userAgent;
+    private readonly SIPUserAgent _userAgent;
     private readonly string _username;
     private readonly string _password;
-    private readonly SIPSorcery.Sys.PortRange _rtpPortRange;
+    private readonly PortRange _rtpPortRange;
     private readonly string? _defaultCallerNumber;
     private string? _callerNumberOverride;
     private readonly string _domain;
-    private readonly System.Net.IPAddress _localAddress;
+    private readonly IPAddress _localAddress;
     private readonly DtmfTonePlayer _dtmfTonePlayer;
     private VoIPMediaSession? _mediaSession;
     private PannedAudioSink? _audioSink;
@@ -36,7 +38,7 @@ public sealed class ExtensionCallAgent : IDisposable
 
     public AudioPan Pan { get; set; }
 
-    public ExtensionCallAgent(SIPTransport sipTransport, PbxConfig config, System.Net.IPAddress localAddress, int rtpPort, AudioPan pan)
+    public ExtensionCallAgent(SIPTransport sipTransport, PbxConfig config, IPAddress localAddress, int rtpPort, AudioPan pan)
     {
         _username = config.SipUsername;
         _password = config.SipPassword;
@@ -51,7 +53,7 @@ public sealed class ExtensionCallAgent : IDisposable
             _defaultCallerNumber = config.ContractedPhoneNumber;
 
         var serverEndPoint = SIPEndPoint.ParseSIPEndPoint($"udp:{config.SipRegistrarHost}:{config.SipRegistrarPort}");
-        _userAgent = new SIPSorcery.SIP.App.SIPUserAgent(sipTransport, serverEndPoint, false);
+        _userAgent = new SIPUserAgent(sipTransport, serverEndPoint, false);
 
         _userAgent.ClientCallRinging += (_, _) =>
         {
@@ -260,13 +262,13 @@ public sealed class ExtensionCallAgent : IDisposable
         return new VoIPMediaSession(mediaSessionConfig);
     }
 
-    private static SIPSorcery.Sys.PortRange CreatePortRange(int startPort, int rangeSize)
+    private static PortRange CreatePortRange(int startPort, int rangeSize)
     {
         // An odd start is rounded down to even, and the size is at least 2. For example, 10001
         // with size 1 gives 10000 to 10002, so RTP starts on an even port.
         var normalizedStart = startPort % 2 == 0 ? startPort : startPort - 1;
         var normalizedSize = Math.Max(2, rangeSize);
-        return new SIPSorcery.Sys.PortRange(normalizedStart, normalizedStart + normalizedSize, false);
+        return new PortRange(normalizedStart, normalizedStart + normalizedSize, false);
     }
 
     public void Dispose()

@@ -151,9 +151,9 @@ public partial class ExtensionPanel : UserControl
 
         StatusProps.SetState(StatusLamp, state switch
         {
-            CallState.RingingIncoming => HikariDenwa.Core.Theme.StatusState.Ringing,
-            CallState.Calling or CallState.TalkingOutbound or CallState.TalkingIncomingClaimed => HikariDenwa.Core.Theme.StatusState.Talking,
-            _ => HikariDenwa.Core.Theme.StatusState.Idle
+            CallState.RingingIncoming => StatusState.Ringing,
+            CallState.Calling or CallState.TalkingOutbound or CallState.TalkingIncomingClaimed => StatusState.Talking,
+            _ => StatusState.Idle
         });
 
         // Clearing both call ids on Stopped/Idle keeps a late withdrawal or answer from matching
@@ -225,9 +225,7 @@ public partial class ExtensionPanel : UserControl
     private void SetIncomingNumberButton_Click(object sender, RoutedEventArgs e)
     {
         var selected = IncomingNumberComboBox.SelectedItem as string;
-        var newNumber = selected == null || selected == UnassignedNumberLabel ? null : selected;
-
-        _assignedNumber = newNumber;
+        _assignedNumber = selected == null || selected == UnassignedNumberLabel ? null : selected;
         _lineManager?.SetExtensionAssignedNumber(_extensionId, _assignedNumber);
         AppendLog(_assignedNumber == null
             ? "[着信番号] 未設定にしました（全番号の着信に応答します）。"
@@ -279,7 +277,7 @@ public partial class ExtensionPanel : UserControl
         });
     }
 
-    private void OnClaimedCallStateChanged(string extensionId, bool active)
+    private void OnClaimedCallStateChanged(string? extensionId, bool active)
     {
         // Every panel receives this event, so those for other extensions are dropped before
         // reaching the UI thread.

@@ -65,10 +65,9 @@ public sealed class ExternalExtensionGateway : IDisposable
             var account = _options.Accounts.FirstOrDefault(a => a.Number == number);
             // An unknown number and a failed check get the same 401 challenge.
             if (account is null || !_authentication.Validate(request, remote, account)) { await Challenge(remote, request); return; }
-            Registration? source;
             // The caller must hold an unexpired registration and send from the same address and
             // port it registered from, or it gets 403.
-            if (!TryGetRegistration(number, out source) || !source!.Endpoint.Address.Equals(remote.Address) || source.Endpoint.Port != remote.Port)
+            if (!TryGetRegistration(number, out var source) || !source!.Endpoint.Address.Equals(remote.Address) || source.Endpoint.Port != remote.Port)
             { await Respond(request, SIPResponseStatusCodesEnum.Forbidden); return; }
             if (!ExternalExtensionOptions.IsDialNumber(request.URI.User)) { await Respond(request, SIPResponseStatusCodesEnum.BadRequest); return; }
             if (_options.Accounts.Any(a => a.Number == request.URI.User))

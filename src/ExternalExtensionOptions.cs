@@ -1,6 +1,6 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 
 namespace HikariDenwaPbx;
 
@@ -43,13 +43,13 @@ public sealed class ExternalExtensionOptions
     }
 
     public static bool IsExtension(string? number) =>
-        number is not null && System.Text.RegularExpressions.Regex.IsMatch(number, "^[0-9]{2,8}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        number is not null && Regex.IsMatch(number, "^[0-9]{2,8}$", RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Digits, * and # only, 1 to 32 characters.
     /// </summary>
     public static bool IsDialNumber(string? number) =>
-        number is not null && System.Text.RegularExpressions.Regex.IsMatch(number, "^[0-9*#]{1,32}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        number is not null && Regex.IsMatch(number, "^[0-9*#]{1,32}$", RegexOptions.CultureInvariant);
 }
 
 public sealed class ExternalExtensionAccount

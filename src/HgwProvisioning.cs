@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 
@@ -149,9 +150,9 @@ public static class HgwProvisioningClient
         }
     }
 
-    private static System.Net.NetworkInformation.NetworkInterface? FindMatchingInterface(IPAddress localAddress)
+    private static NetworkInterface? FindMatchingInterface(IPAddress localAddress)
     {
-        foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+        foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
             foreach (var addr in nic.GetIPProperties().UnicastAddresses)
             {

@@ -8,7 +8,7 @@ namespace HikariDenwaPbx
 {
     public static class LocalRingtone
     {
-        public static event Action<string> OnLog;
+        public static event Action<string>? OnLog;
 
         private const int SampleRate = 8000;
         private static readonly object Gate = new object();
@@ -24,8 +24,8 @@ namespace HikariDenwaPbx
         /// </summary>
         private static readonly Dictionary<object, AudioPan> Requests = new Dictionary<object, AudioPan>();
 
-        private static SoundPlayer _player;
-        private static MemoryStream _stream;
+        private static SoundPlayer? _player;
+        private static MemoryStream? _stream;
         private static ChannelMask _playing = ChannelMask.None;
 
         private enum ChannelMask { None, LeftOnly, RightOnly, Both }

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     public MainWindow(PbxConfig config, PbxNetworkSession session, KnownNumbersRegistry numbersRegistry, string configPath)
     {
         InitializeComponent();
-        HikariDenwa.Core.Theme.WindowPlacement.CenterOnWorkArea(this);
+        WindowPlacement.CenterOnWorkArea(this);
 
         _config = config;
         _session = session;
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         NicSelectionComboBox.SelectedItem = null;
     }
 
-    private void NicSelectionComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void NicSelectionComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // RefreshNicSelection sets SelectedItem to null, which raises this event. Returning here
         // keeps the NIC name empty until the user really picks one.
@@ -557,7 +557,7 @@ public partial class MainWindow : Window
         }
 
         // Use the SIP domain when one is configured, otherwise the registrar host.
-        var dialDomain = string.IsNullOrWhiteSpace(_config.SipDomain) ? _config.SipRegistrarHost : _config.SipDomain!;
+        var dialDomain = string.IsNullOrWhiteSpace(_config.SipDomain) ? _config.SipRegistrarHost : _config.SipDomain;
         var endpoint = SIPSorcery.SIP.SIPEndPoint.ParseSIPEndPoint($"udp:{_config.SipRegistrarHost}:{_config.SipRegistrarPort}");
         // 発信元には、登録で確かめた契約電話番号を使う。
         var contractedNumber = client.ResolvedContractedNumber;
@@ -708,20 +708,20 @@ public partial class MainWindow : Window
             Owner = this,
         };
 
-        var panel = new System.Windows.Controls.StackPanel { Margin = new Thickness(12) };
+        var panel = new StackPanel { Margin = new Thickness(12) };
         panel.Children.Add(new TextBlock { Text = prompt, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
 
-        var textBox = new System.Windows.Controls.TextBox { Margin = new Thickness(0, 0, 0, 12) };
+        var textBox = new TextBox { Margin = new Thickness(0, 0, 0, 12) };
         panel.Children.Add(textBox);
 
-        var buttonPanel = new System.Windows.Controls.StackPanel
+        var buttonPanel = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right
         };
 
-        var okButton = new System.Windows.Controls.Button { Content = "OK", Width = 70, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
-        var cancelButton = new System.Windows.Controls.Button { Content = "キャンセル", Width = 70, IsCancel = true };
+        var okButton = new Button { Content = "OK", Width = 70, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
+        var cancelButton = new Button { Content = "キャンセル", Width = 70, IsCancel = true };
 
         buttonPanel.Children.Add(okButton);
         buttonPanel.Children.Add(cancelButton);

@@ -1,3 +1,5 @@
+using NAudio.Wave;
+using SIPSorcery.Media;
 using SIPSorceryMedia.Abstractions;
 
 namespace HikariDenwaPbx;
@@ -9,16 +11,16 @@ namespace HikariDenwaPbx;
 /// This is NOT simultaneous stereo — it routes the whole call to one speaker so
 /// the two extension slots are physically separated by ear.
 ///
-/// send the mono decoded samples through NAudio's WaveOutEvent with a stereo WaveFormat.
+/// It sends the mono decoded samples through NAudio's WaveOutEvent with a stereo WaveFormat.
 /// Left  expands  s → [s, 0]
 /// Right expands  s → [0, s]
 /// </summary>
 public sealed class PannedAudioSink : IAudioSink
 {
-    private readonly SIPSorcery.Media.AudioEncoder _decoder = new SIPSorcery.Media.AudioEncoder(false, false);
-    private NAudio.Wave.WaveOutEvent? _waveOut;
-    private NAudio.Wave.BufferedWaveProvider? _waveProvider;
-    private AudioFormat _format = default;
+    private readonly AudioEncoder _decoder = new(false, false);
+    private WaveOutEvent? _waveOut;
+    private BufferedWaveProvider? _waveProvider;
+    private AudioFormat _format;
     private bool _closed;
 
     /// <summary>
@@ -60,7 +62,7 @@ public sealed class PannedAudioSink : IAudioSink
         PlayEncodedAudio(payload, _format);
     }
 
-    public void GotEncodedMediaFrame(SIPSorceryMedia.Abstractions.EncodedAudioFrame frame)
+    public void GotEncodedMediaFrame(EncodedAudioFrame frame)
     {
         PlayEncodedAudio(frame.EncodedAudio, frame.AudioFormat);
     }
@@ -127,9 +129,9 @@ public sealed class PannedAudioSink : IAudioSink
     {
         // A format that was never set has ClockRate 0, so the output falls back to 8000 Hz.
         int sampleRate = _format.ClockRate > 0 ? _format.ClockRate : 8000;
-        _waveProvider  = new NAudio.Wave.BufferedWaveProvider(
-            new NAudio.Wave.WaveFormat(sampleRate, 16, 2)) { DiscardOnBufferOverflow = true };
-        _waveOut = new NAudio.Wave.WaveOutEvent();
+        _waveProvider  = new BufferedWaveProvider(
+            new WaveFormat(sampleRate, 16, 2)) { DiscardOnBufferOverflow = true };
+        _waveOut = new WaveOutEvent();
         _waveOut.Init(_waveProvider);
         _waveOut.Play();
         OnPlaybackStarted?.Invoke();

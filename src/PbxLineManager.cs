@@ -359,7 +359,7 @@ public sealed class PbxLineManager : IDisposable
     private (VoIPMediaSession Session, PannedAudioSink Sink) CreateMediaSession(AudioPan initialPan)
     {
         var audioEndPoint = new WindowsAudioEndPoint(
-            new SIPSorcery.Media.AudioEncoder(false, false),
+            new AudioEncoder(false, false),
             -1,
             -1,
             false,

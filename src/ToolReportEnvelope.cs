@@ -1,8 +1,4 @@
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using Brushes = System.Windows.Media.Brushes;
+using System.Text.Json.Serialization;
 
 namespace HikariDenwaPbx;
 
@@ -11,9 +7,9 @@ namespace HikariDenwaPbx;
 /// serialized snake_case keys.
 /// </summary>
 public sealed record ToolReportEnvelope(
-    [property: System.Text.Json.Serialization.JsonPropertyName("tool")]        string Tool,
-    [property: System.Text.Json.Serialization.JsonPropertyName("case_id")]     string CaseId,
-    [property: System.Text.Json.Serialization.JsonPropertyName("timestamp")]   string Timestamp,
-    [property: System.Text.Json.Serialization.JsonPropertyName("summary")]     string Summary,
-    [property: System.Text.Json.Serialization.JsonPropertyName("detail_file")] string DetailFile
+    [property: JsonPropertyName("tool")]        string Tool,
+    [property: JsonPropertyName("case_id")]     string CaseId,
+    [property: JsonPropertyName("timestamp")]   string Timestamp,
+    [property: JsonPropertyName("summary")]     string Summary,
+    [property: JsonPropertyName("detail_file")] string DetailFile
 );
